@@ -45,7 +45,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 goto returnEnd;
             }
             
-            pcsc.SCardListReaders();
+            ret = checked((int)pcsc.SCardListReaders());
             if (ret != 0)
             {
                 string wstr;

@@ -1,0 +1,18 @@
+#!/bin/bash
+# Builds the native stand-ins into a program's output folder and points the program's Windows DLL
+# names at them (Mono's <dllmap> in <program>.config). Called by stubs.targets after each build
+# on a machine other than Windows: build-stubs.sh OUTPUT_FOLDER TARGET_PATH
+set -e
+here="$(cd "$(dirname "$0")" && pwd)"
+out="$1"
+config="$2.config"
+
+gcc -shared -fPIC -O2 -o "$out/libwinscard_stub.so" "$here/winscard_stub.c"
+
+maps='  <dllmap dll="i:winscard.dll" target="libwinscard_stub.so"/>
+  <dllmap dll="i:c:\windows\system32\winscard.dll" target="libwinscard_stub.so"/>'
+
+[ -f "$config" ] || printf '<?xml version="1.0" encoding="utf-8"?>\n<configuration>\n</configuration>\n' > "$config"
+grep -v '<dllmap ' "$config" | grep -v '^</configuration>' > "$config.tmp"
+printf '%s\n</configuration>\n' "$maps" >> "$config.tmp"
+mv "$config.tmp" "$config"
