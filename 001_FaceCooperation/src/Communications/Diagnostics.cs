@@ -109,17 +109,17 @@ namespace Communications
 		{
 		}
 
-		public static void info(string content, string src= "PC")
+		public static void info(string content, string category= "PC")
 		{
-			using (LogContext.PushProperty("SRC", src))
+			using (LogContext.PushProperty("SRC", category))
 			{
 				Serilog.Log.Information(content);
 			}
 
 		}
-		public static void error(string content, string src = "PC")
+		public static void error(string content, string category = "PC")
 		{
-			using (LogContext.PushProperty("SRC", src))
+			using (LogContext.PushProperty("SRC", category))
 			{
 				Serilog.Log.Error(content);
 			}

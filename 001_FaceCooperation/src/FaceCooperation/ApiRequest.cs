@@ -454,7 +454,7 @@ namespace FaceCooperation
         /// requested during the call wins over any engine result, including success. An exception
         /// is kept apart through the bad flag so that it is not treated as E_SUCCESS.
         /// </summary>
-        public async Task<ValueTuple<ErrorCode, Dictionary<string, bool>>> GetConsentRecord(string insuranceId)
+        public async Task<(ErrorCode, Dictionary<string, bool> consentInfoDictionary)> GetConsentRecord(string insuranceId)
         {
             bool bad = false;
             OnshiError retCode = OnshiError.E_SUCCESS;
@@ -1061,7 +1061,7 @@ namespace FaceCooperation
         /// as an AggregateException, and only its outer Message is logged. Most failures return
         /// FatalFailure, while a user cancel returns plain Failure.
         /// </summary>
-        public async Task<ValueTuple<ErrorCode, AdditionalFlag, string>> PinAuthAsync(string pin)
+        public async Task<(ErrorCode err, AdditionalFlag errFlag, string insuranceId)> PinAuthAsync(string pin)
         {
             Tuple<OnshiError, string> ret = new Tuple<OnshiError, string>(OnshiError.E_SUCCESS, "");
 

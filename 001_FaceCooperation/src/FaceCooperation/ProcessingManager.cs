@@ -236,7 +236,7 @@ namespace FaceCooperation
             UInt32 count = 0;
 
             Messaging_Enums.ErrorCode err = Messaging_Enums.ErrorCode.NoError;
-            (err, count) = await apiRequest_.GetRemainingPinInput(racOnly: false);
+            (err, count) = await apiRequest_.GetRemainingPinInput(ejectCheckFlag: false);
             if (err == Messaging_Enums.ErrorCode.Cancelled)
             {
                 messaging_.sendMessage(Messaging_Enums.MessageType.PinAuthFailure, null);
@@ -1243,7 +1243,7 @@ namespace FaceCooperation
                                             , maskIsConsignedPerson
                                             , referralCodeList
                                             , authType
-                                            , medications_inquiry_history_display_flag_list_ : medicationPlanList ).Result;
+                                            , selectedMedicalExpenseSubsidy : medicationPlanList ).Result;
 
             // A failed record still falls through, so the completion task is set and the method
             // returns true.

@@ -1,5 +1,5 @@
 using System;
-using static Communications;
+using Communications;
 
 namespace FaceCooperation
 {

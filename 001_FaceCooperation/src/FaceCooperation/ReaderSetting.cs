@@ -85,9 +85,9 @@ namespace FaceCooperation
             {
                 this.emergencyRestartButton.Enabled = true;
             }
-            // This runs after the flag check so that the Error state always leaves the button
-            // disabled.
-            if (Program.mainManager_.state == Hardwares.HardwareTemplate.State.Error)
+            // This runs after the flag check so that the button is always disabled while
+            // reception is not open.
+            if (Program.mainManager_.state != MainState.ReceptionOpen)
                 this.emergencyRestartButton.Enabled = false;
             this.equipmentNameText.Text = Program.config_.readerName;
        

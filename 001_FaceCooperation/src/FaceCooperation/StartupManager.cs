@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using static Messaging_Enums;
+using Messaging_Enums;
 
 namespace FaceCooperation
 {

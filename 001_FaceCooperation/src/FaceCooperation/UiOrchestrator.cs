@@ -57,7 +57,11 @@ namespace FaceCooperation {
         private TaskScheduler uiTaskScheduler_;
         private Form loadingForm_;
 
+        /// <summary>
+        /// Made on the UI thread, whose scheduler shows and closes the loading dialog.
+        /// </summary>
         public UiOrchestratorImpl() {
+            this.uiTaskScheduler_ = TaskScheduler.FromCurrentSynchronizationContext();
         }
 
         public override void displayError(Messaging_Enums.ErrorCode error) {
@@ -81,8 +85,7 @@ namespace FaceCooperation {
         }
 
         public override void displayLoading() {
-            // The scheduler is captured from the caller's context on first use, so the first
-            // displayLoading must run on the UI thread. closeLoading reuses the same scheduler.
+            // The dialog is shown through the UI thread's scheduler, whichever thread calls.
             if (this.uiTaskScheduler_ == null) {
                 this.uiTaskScheduler_ = TaskScheduler.FromCurrentSynchronizationContext();
             }
