@@ -7,10 +7,14 @@ here="$(cd "$(dirname "$0")" && pwd)"
 out="$1"
 config="$2.config"
 
-gcc -shared -fPIC -O2 -o "$out/libwinscard_stub.so" "$here/winscard_stub.c"
+for stub in winscard kernel32 ftd2xx; do
+	gcc -shared -fPIC -O2 -o "$out/lib${stub}_stub.so" "$here/${stub}_stub.c"
+done
 
 maps='  <dllmap dll="i:winscard.dll" target="libwinscard_stub.so"/>
-  <dllmap dll="i:c:\windows\system32\winscard.dll" target="libwinscard_stub.so"/>'
+  <dllmap dll="i:c:\windows\system32\winscard.dll" target="libwinscard_stub.so"/>
+  <dllmap dll="i:kernel32.dll" target="libkernel32_stub.so"/>
+  <dllmap dll="i:ftd2xx.dll" target="libftd2xx_stub.so"/>'
 
 [ -f "$config" ] || printf '<?xml version="1.0" encoding="utf-8"?>\n<configuration>\n</configuration>\n' > "$config"
 grep -v '<dllmap ' "$config" | grep -v '^</configuration>' > "$config.tmp"
