@@ -52,7 +52,6 @@ namespace Communications
 				device_.StopBits = StopBits.One;
 				device_.Handshake = Handshake.None;
 				device_.PortName = config_.commPort_;
-				device_.ReceivedBytesThreshold = 1;	// receive threshold.
 
 
 				device_.DataReceived += new SerialDataReceivedEventHandler(dataReceivedHandler);
@@ -159,6 +158,9 @@ namespace Communications
 				return new byte[0];
 			try
 			{
+				// Mono raises no DataReceived, so bytes waiting at the port are taken here as well.
+				if (device_.BytesToRead > 0)
+					dataReceivedHandler(this, null);
 				if (recieveBuffer_.size() > 0)
 				{
 					mutex_.Wait();
