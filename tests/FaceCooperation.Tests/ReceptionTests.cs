@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Communications;
+using Messaging_Enums;
+using Xunit;
+
+namespace FaceCooperation.Tests
+{
+	/// <summary>
+	/// The managers joined as MainManager joins them, over the in-process link, with the test
+	/// playing the tablet; in a folder of their own, as the program runs in its own.
+	/// </summary>
+	public class Reception : IDisposable
+	{
+		static int count_ = 0;
+		string saved_ = Directory.GetCurrentDirectory();
+		public string folder_ = Path.Combine(Path.GetTempPath(), "reception-" + Guid.NewGuid().ToString("N"));
+
+		public UiOrchestratorTest ui_ = new UiOrchestratorTest();
+		public Config config_;
+		public OnshiAuthEngineTest engine_ = new OnshiAuthEngineTest(false);
+		public ProcessingState state_ = new ProcessingState();
+		public TabletTracking tracking_;
+		public UpdateManager updates_;
+		public StartupManager startup_;
+		public ProcessingManager processing_;
+		public MessageDispatcher dispatcher_ = new MessageDispatcher();
+		public Messaging pc_, tablet_;
+		public BlockingCollection<Tuple<MessageType, byte[]>> fromPc_ = new BlockingCollection<Tuple<MessageType, byte[]>>();
+		public TaskCompletionSource<bool> started_ = new TaskCompletionSource<bool>();
+
+		public Reception()
+		{
+			foreach (string sub in new[] { "Properties", "UwpUpdate", "OsUpdate", "logs" })
+				Directory.CreateDirectory(Path.Combine(folder_, sub));
+			File.WriteAllText(Path.Combine(folder_, "Properties", "message.resx"), "<root/>");
+			File.WriteAllText(Path.Combine(folder_, "Properties", "terms.resx"), "<root/>");
+			Directory.SetCurrentDirectory(folder_);
+
+			config_ = new Config { readerName = "MATSUMURA EXC-9000CR 0", tabletLogPath = "logs" };
+			var api = new ApiRequest(config_, engine_);
+			tracking_ = new TabletTracking(ui_);
+			updates_ = new UpdateManager(config_, tracking_, ui_);
+			startup_ = new StartupManager(config_, api, ui_, tracking_, state_, updates_,
+				() => { startup_.stop(); processing_.start(); started_.TrySetResult(true); },
+				() => { },
+				() => { processing_.stop(); startup_.reset(StartupMode.TabletBeginRecieved); });
+			processing_ = new ProcessingManager(config_, state_, api, ui_, new SystemTimer(), tracking_,
+				() => Task.FromResult<(ErrorCode, byte[])>((ErrorCode.OCRPinReadFailed, null)),
+				() => { }, () => Task.CompletedTask, () => { });
+			dispatcher_.setUpdateManager(updates_);
+			dispatcher_.setStartupManager(startup_);
+			dispatcher_.setProcessingManager(processing_);
+
+			string name = "reception" + System.Threading.Interlocked.Increment(ref count_);
+			pc_ = new Messaging(CommsDefaults.getTestConfig(name + "Pc", name + "Tablet"), dispatcher_.dispatch);
+			tablet_ = new Messaging(CommsDefaults.getTestConfig(name + "Tablet", name + "Pc"), (t, p) => fromPc_.Add(Tuple.Create(t, p)));
+			startup_.updateResources(pc_);
+			processing_.updateResources(pc_);
+			updates_.updateResources(pc_);
+			tablet_.start();
+			startup_.reset(StartupMode.TabletRebootRequested);
+			Assert.True(CommunicationsTests.waitConnected(() => pc_.isConnected() && tablet_.isConnected()));
+		}
+
+		public void Dispose()
+		{
+			dispatcher_.stop();
+			startup_.stop();
+			processing_.stop();
+			pc_.stop();
+			tablet_.stop();
+			Directory.SetCurrentDirectory(saved_);
+			try { Directory.Delete(folder_, true); } catch (IOException) { }
+		}
+
+		public void send(MessageType type, byte[] payload = null)
+		{
+			tablet_.sendMessage(type, payload);
+		}
+
+		/// <summary>
+		/// The next message of that type from the PC; others before it are passed over.
+		/// </summary>
+		public byte[] expect(MessageType type)
+		{
+			Tuple<MessageType, byte[]> message;
+			while (fromPc_.TryTake(out message, 20000))
+			{
+				if (message.Item1 == type)
+					return message.Item2;
+			}
+			throw new TimeoutException("no " + type);
+		}
+
+		static byte[] text(string value)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(value);
+			return BitConverter.GetBytes(bytes.Length).Concat(bytes).ToArray();
+		}
+
+		/// <summary>
+		/// Begins a session and answers up to the tablet's logs and BeginUpdates.
+		/// </summary>
+		public void handshakeToUpdates(int tabletId)
+		{
+			send(MessageType.TabletBeginStartup, BitConverter.GetBytes(tabletId));
+			byte[] ids = expect(MessageType.StartupPcIsReady);
+			Assert.Equal(tabletId, BitConverter.ToInt32(ids, 0));
+			send(MessageType.SessionConfirm, ids);
+			send(MessageType.TabletVersion, text("30.00").Concat(text("10.0")).ToArray());
+			expect(MessageType.StartupSetTime);
+			send(MessageType.RecordTabletLog, Encoding.UTF8.GetBytes("tablet log"));
+			send(MessageType.RecordSaffeLog, Encoding.UTF8.GetBytes("saffe log"));
+			send(MessageType.BeginUpdates);
+		}
+	}
+
+	[Collection("reader")]
+	public class ReceptionTests
+	{
+		[Fact]
+		public void StartupHandshakeCompletesAndHandsOverToProcessing()
+		{
+			using (var reception = new Reception())
+			{
+				reception.handshakeToUpdates(1234);
+				Assert.Equal(0u, BitConverter.ToUInt32(reception.expect(MessageType.UpdateInfo), 0));
+				reception.send(MessageType.TabletInitFinished);
+				reception.expect(MessageType.StartupTranslations);
+				Assert.Equal((uint)Mode.UNASSISTED_FULL, BitConverter.ToUInt32(reception.expect(MessageType.SetMode), 0));
+				reception.send(MessageType.TabletSetupComplete);
+
+				Assert.True(reception.started_.Task.Wait(20000));
+				Assert.Equal(3000u, reception.config_.tabletVersionInt);
+				Assert.Contains("tablet log", File.ReadAllText(Directory.GetFiles("logs", "TabletLog_*.txt").Single()));
+				var watch = System.Diagnostics.Stopwatch.StartNew();
+				while (reception.tracking_.state != TabletState.WaitingForCustomer && watch.ElapsedMilliseconds < 10000)
+					System.Threading.Thread.Sleep(20);
+				Assert.Equal(TabletState.WaitingForCustomer, reception.tracking_.state);
+			}
+		}
+
+		[Fact]
+		public void WrongPcSessionIdRestartsTheHandshake()
+		{
+			using (var reception = new Reception())
+			{
+				reception.send(MessageType.TabletBeginStartup, BitConverter.GetBytes(55));
+				byte[] ids = reception.expect(MessageType.StartupPcIsReady);
+				int pcId = BitConverter.ToInt32(ids, 4);
+				reception.send(MessageType.SessionConfirm, BitConverter.GetBytes(55).Concat(BitConverter.GetBytes(pcId + 1)).ToArray());
+
+				reception.expect(MessageType.TabletReinitRequested);
+				Assert.Equal(StartupState.WaitingForTabletBegin, reception.startup_.state);
+			}
+		}
+
+		[Fact]
+		public void PendingAppUpdateIsSentAsAZip()
+		{
+			using (var reception = new Reception())
+			{
+				File.WriteAllText(Path.Combine("UwpUpdate", "app.txt"), "new build");
+				reception.handshakeToUpdates(99);
+
+				Assert.Equal(0x1u | 0x4u, BitConverter.ToUInt32(reception.expect(MessageType.UpdateInfo), 0));
+				reception.send(MessageType.ReadyToUpdate);
+				byte[] zip = reception.expect(MessageType.UwpUpdateFile);
+				using (var archive = new ZipArchive(new MemoryStream(zip)))
+					Assert.Equal("new build", new StreamReader(archive.GetEntry("app.txt").Open()).ReadToEnd());
+			}
+		}
+	}
+}
