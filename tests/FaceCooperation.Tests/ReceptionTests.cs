@@ -119,6 +119,24 @@ namespace FaceCooperation.Tests
 			send(MessageType.RecordSaffeLog, Encoding.UTF8.GetBytes("saffe log"));
 			send(MessageType.BeginUpdates);
 		}
+
+		/// <summary>
+		/// The whole startup, until processing has taken over.
+		/// </summary>
+		public void handshake(int tabletId)
+		{
+			handshakeToUpdates(tabletId);
+			Assert.Equal(0u, BitConverter.ToUInt32(expect(MessageType.UpdateInfo), 0));
+			send(MessageType.TabletInitFinished);
+			expect(MessageType.StartupTranslations);
+			Assert.Equal((uint)Mode.UNASSISTED_FULL, BitConverter.ToUInt32(expect(MessageType.SetMode), 0));
+			send(MessageType.TabletSetupComplete);
+			Assert.True(started_.Task.Wait(20000));
+			var watch = System.Diagnostics.Stopwatch.StartNew();
+			while (tracking_.state != TabletState.WaitingForCustomer && watch.ElapsedMilliseconds < 10000)
+				System.Threading.Thread.Sleep(20);
+			Assert.Equal(TabletState.WaitingForCustomer, tracking_.state);
+		}
 	}
 
 	[Collection("reader")]
@@ -129,20 +147,9 @@ namespace FaceCooperation.Tests
 		{
 			using (var reception = new Reception())
 			{
-				reception.handshakeToUpdates(1234);
-				Assert.Equal(0u, BitConverter.ToUInt32(reception.expect(MessageType.UpdateInfo), 0));
-				reception.send(MessageType.TabletInitFinished);
-				reception.expect(MessageType.StartupTranslations);
-				Assert.Equal((uint)Mode.UNASSISTED_FULL, BitConverter.ToUInt32(reception.expect(MessageType.SetMode), 0));
-				reception.send(MessageType.TabletSetupComplete);
-
-				Assert.True(reception.started_.Task.Wait(20000));
+				reception.handshake(1234);
 				Assert.Equal(3000u, reception.config_.tabletVersionInt);
 				Assert.Contains("tablet log", File.ReadAllText(Directory.GetFiles("logs", "TabletLog_*.txt").Single()));
-				var watch = System.Diagnostics.Stopwatch.StartNew();
-				while (reception.tracking_.state != TabletState.WaitingForCustomer && watch.ElapsedMilliseconds < 10000)
-					System.Threading.Thread.Sleep(20);
-				Assert.Equal(TabletState.WaitingForCustomer, reception.tracking_.state);
 			}
 		}
 
@@ -158,6 +165,30 @@ namespace FaceCooperation.Tests
 
 				reception.expect(MessageType.TabletReinitRequested);
 				Assert.Equal(StartupState.WaitingForTabletBegin, reception.startup_.state);
+			}
+		}
+
+		[Fact]
+		public void ClosingTellsTheTabletAndCompletesAfterTheUpdateCheck()
+		{
+			using (var reception = new Reception())
+			{
+				reception.handshake(7);
+				var completed = new TaskCompletionSource<bool>();
+				var cleanup = new CleanupManager(null, reception.ui_, reception.tracking_, reception.updates_,
+					() => { completed.TrySetResult(true); return Task.CompletedTask; });
+				cleanup.updateResources(reception.pc_);
+				reception.processing_.stop();
+
+				cleanup.start();
+				reception.expect(MessageType.ReceptionClosed);
+				Assert.Equal(TabletState.ReceptionClosed, reception.tracking_.state);
+				Assert.False(completed.Task.IsCompleted);
+				reception.send(MessageType.BeginUpdates);
+				Assert.Equal(0u, BitConverter.ToUInt32(reception.expect(MessageType.UpdateInfo), 0));
+				Assert.True(completed.Task.Wait(10000));
+				cleanup.stop();
+				cleanup.stop();
 			}
 		}
 
