@@ -7,6 +7,7 @@
  * code: '\' becomes '/', and a drive letter ("C:") is dropped. Text is UTF-8, as Mono passes it.
  */
 #include <ctype.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -14,6 +15,9 @@
 #include <strings.h>
 
 typedef uint32_t DWORD;
+
+/* One call at a time, as Windows serialises them: a write rewrites the whole file. */
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 static char *map_path(const char *windows)
 {
@@ -118,7 +122,7 @@ static DWORD copy_out(const char *text, char *buffer, DWORD size)
 	return (DWORD)n;
 }
 
-DWORD GetPrivateProfileStringA(const char *section, const char *key, const char *fallback, char *buffer, DWORD size,
+static DWORD read_value(const char *section, const char *key, const char *fallback, char *buffer, DWORD size,
 	const char *file)
 {
 	char *path = map_path(file ? file : "win.ini");
@@ -152,13 +156,22 @@ DWORD GetPrivateProfileStringA(const char *section, const char *key, const char 
 	return written;
 }
 
+DWORD GetPrivateProfileStringA(const char *section, const char *key, const char *fallback, char *buffer, DWORD size,
+	const char *file)
+{
+	pthread_mutex_lock(&lock);
+	DWORD written = read_value(section, key, fallback, buffer, size, file);
+	pthread_mutex_unlock(&lock);
+	return written;
+}
+
 DWORD GetPrivateProfileString(const char *section, const char *key, const char *fallback, char *buffer, DWORD size,
 	const char *file)
 {
 	return GetPrivateProfileStringA(section, key, fallback, buffer, size, file);
 }
 
-int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file)
+static int write_value(const char *section, const char *key, const char *value, const char *file)
 {
 	if (!section || !file)
 		return 0;
@@ -211,4 +224,12 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
 	fclose(out);
 	free_lines(lines, count);
 	return 1;
+}
+
+int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file)
+{
+	pthread_mutex_lock(&lock);
+	int written = write_value(section, key, value, file);
+	pthread_mutex_unlock(&lock);
+	return written;
 }

@@ -47,6 +47,10 @@ socat pty,raw,echo=0,link=$pc_port pty,raw,echo=0,link=$tablet_port &
 children+=($!)
 for i in $(seq 50); do [ -e $pc_port ] && [ -e $tablet_port ] && break; sleep 0.1; done
 
+# The reader stand-in has a card while this file exists; the tablet stand-in's "card in/out" sets it.
+export WINSCARD_STUB_CARD="$run/card-present"
+rm -f "$WINSCARD_STUB_CARD"
+
 # The cable's shim lets Mono's serial port open a pseudo-terminal at the program's 6000000 baud.
 export LD_PRELOAD="$run/libptyshim.so"
 if [ "${NO_TABLET:-0}" != 1 ]; then

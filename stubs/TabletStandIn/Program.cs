@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,6 +34,8 @@ namespace TabletStandIn
 		static DateTime since_ = DateTime.Now;
 		static bool closing_;
 		static uint updateInfo_;
+		static int screenFlags_;
+		static bool silent_;
 
 		static void Main(string[] args)
 		{
@@ -173,8 +176,12 @@ namespace TabletStandIn
 					closing_ = true;
 					send(MessageType.BeginUpdates);
 					break;
+				case MessageType.StartupScreenConfiguration:
+					screenFlags_ = BitConverter.ToInt32(payload, 0);
+					break;
 				case MessageType.CardInserted:
-					send(MessageType.TabletAuthStarted);
+					if (!silent_)
+						send(MessageType.TabletAuthStarted);
 					break;
 			}
 		}
@@ -201,19 +208,166 @@ namespace TabletStandIn
 			}
 		}
 
+		static uint number(string word)
+		{
+			return word.StartsWith("0x") ? Convert.ToUInt32(word.Substring(2), 16) : uint.Parse(word);
+		}
+
+		/// <summary>
+		/// The record payload: control and mask words, the prescription type, no drug codes, the
+		/// referral part when the PC shows referrals (bit 2048 of the screen configuration), and the
+		/// byte after them. Control 0x3D records (auth success, terms, eligible, 3g info, staff);
+		/// mask bits are the consents (0x01 pharmacy, 0x04 health, 0x08 diseases, 0x10 diagnosis,
+		/// 0x20 surgery, 0x80 inclusive, 0x100 inheritance).
+		/// </summary>
+		static byte[] record(string[] words)
+		{
+			uint control = words.Length > 0 ? number(words[0]) : 0x3D;
+			uint mask = words.Length > 1 ? number(words[1]) : 0x3D;
+			var payload = BitConverter.GetBytes(control).Concat(BitConverter.GetBytes(mask)).ToList();
+			payload.Add(0);
+			payload.Add(0);
+			if ((screenFlags_ & 2048) != 0)
+				payload.AddRange(new byte[] { 0, 0, 0 });
+			payload.Add(0);
+			return payload.ToArray();
+		}
+
+		/// <summary>
+		/// The card-authentication simulator's controls, one message a connection on 127.0.0.1:3339.
+		/// </summary>
+		static void simulator(MessageType type, byte[] payload)
+		{
+			using (var client = new TcpClient("127.0.0.1", 3339))
+			{
+				var stream = client.GetStream();
+				stream.Read(new byte[2], 0, 2);
+				byte[] message = BitConverter.GetBytes((uint)type).Concat(payload ?? new byte[0]).ToArray();
+				stream.Write(message, 0, message.Length);
+			}
+			say("-> simulator " + type + " (" + (payload == null ? 0 : payload.Length) + " bytes)");
+		}
+
+		/// <summary>
+		/// The reader stand-in's card: present while the file WINSCARD_STUB_CARD names exists.
+		/// </summary>
+		static void card(bool present)
+		{
+			string file = Environment.GetEnvironmentVariable("WINSCARD_STUB_CARD");
+			if (string.IsNullOrEmpty(file))
+				return;
+			if (present)
+				File.WriteAllText(file, "card");
+			else
+				File.Delete(file);
+		}
+
+		static readonly string help_ = string.Join("\n", new[] {
+			"card in [PINS_LEFT] | card out          the simulator's reader: a card is put in / taken out",
+			"mode full|pin|assisted|N                the simulator's reception mode",
+			"result INDEX VALUE                      the simulator answers VALUE (a number or a name such as",
+			"                                        E_NEED_FIRSTLINK) for call INDEX (0 setup, 1 initialize,",
+			"                                        2 finalize, 3 card check, 4 end check, 5 card eject, 6 no-PIN auth,",
+			"                                        7 portrait, 8 name, 9 disease, 10 PIN count, 11 record,",
+			"                                        12 first link, 13 right PIN, 14 wrong PIN, 15 accuracy file, 16 disease flag)",
+			"portrait FILE                           the simulator's portrait",
+			"proceed face|pin                        the customer chooses face or PIN authentication",
+			"pins | pin NNNN                         ask the PIN tries left | enter a PIN",
+			"record [CONTROL [MASK]] | facefail [..] record the visit (after a face match / a failed one)",
+			"staff | passcode NNNN | passcode cancel staff mode, its passcode, leaving it",
+			"sp | sp bio | sp pin NNNN | sp retry | sp finish [CONTROL [MASK]] | sp finish none",
+			"firstlink confirm | firstlink complete  the first link after a first-registration answer",
+			"terms | cleared                         confirm the terms | an error shown is cleared",
+			"silent on|off                           do not answer CardInserted (the PC then resets the tablet)",
+			"begin | send TYPE [uint...] | quit" });
+
 		static void command(string line)
 		{
 			string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			if (words.Length == 0)
 				return;
+			string[] rest = words.Skip(1).ToArray();
+			string first = rest.Length > 0 ? rest[0] : "";
 			switch (words[0])
 			{
+				case "card":
+					if (first == "out")
+					{
+						card(false);
+						simulator(MessageType.OnshiCardEject, null);
+					}
+					else
+					{
+						card(true);
+						simulator(MessageType.OnshiCardInserted, BitConverter.GetBytes(rest.Length > 1 ? number(rest[1]) : 3u));
+					}
+					break;
+				case "mode":
+					uint mode = first == "full" ? 0u : first == "pin" ? 1u : first == "assisted" ? 2u : number(first);
+					simulator(MessageType.OnshiSetMode, BitConverter.GetBytes(mode));
+					break;
+				case "result":
+					uint value = char.IsDigit(rest[1][0]) ? number(rest[1]) : (uint)(FaceCooperation.OnshiError)Enum.Parse(typeof(FaceCooperation.OnshiError), rest[1]);
+					simulator(MessageType.OnshiResponse, BitConverter.GetBytes(number(rest[0])).Concat(BitConverter.GetBytes(value)).ToArray());
+					break;
+				case "portrait":
+					simulator(MessageType.OnshiSetupFace, File.ReadAllBytes(first));
+					break;
+				case "proceed":
+					send(MessageType.TabletAuthProceeded, BitConverter.GetBytes((uint)(first == "pin" ? UserSelection.PinAuth : UserSelection.FaceAuth)));
+					break;
+				case "pins":
+					send(MessageType.PinAuthPinsLeft);
+					break;
+				case "pin":
+					send(MessageType.ExecPinAuth, BitConverter.GetBytes(number(first)));
+					break;
+				case "record":
+					send(MessageType.RecordInsurance, record(rest));
+					break;
+				case "facefail":
+					send(MessageType.RecordInsuranceFaceAuthFail, record(rest));
+					break;
+				case "staff":
+					send(MessageType.StaffModeRequest);
+					break;
+				case "passcode":
+					if (first == "cancel")
+						send(MessageType.PasscodeCancel);
+					else
+						send(MessageType.PasscodeRequest, BitConverter.GetBytes(number(first)));
+					break;
+				case "sp":
+					if (first == "")
+						send(MessageType.SpRequest);
+					else if (first == "bio")
+						send(MessageType.SpBioAuthRequest);
+					else if (first == "pin")
+						send(MessageType.SpPinAuthRequest, BitConverter.GetBytes(number(rest[1])));
+					else if (first == "retry")
+						send(MessageType.SpRetrySignal);
+					else if (first == "finish")
+						send(MessageType.SpFinishSignal, rest.Length > 1 && rest[1] == "none" ? null : record(rest.Skip(1).ToArray()));
+					break;
+				case "firstlink":
+					send(first == "complete" ? MessageType.FirstLinkComplete : MessageType.FirstLinkConfirm);
+					break;
+				case "terms":
+					send(MessageType.TermsComfirm);
+					break;
+				case "cleared":
+					send(MessageType.ErrorCleared);
+					break;
+				case "silent":
+					silent_ = first != "off";
+					say("silent " + (silent_ ? "on" : "off"));
+					break;
 				case "begin":
 					begin();
 					break;
 				case "send":
-					MessageType type = (MessageType)Enum.Parse(typeof(MessageType), words[1]);
-					byte[] payload = words.Skip(2).SelectMany(w => BitConverter.GetBytes(uint.Parse(w))).ToArray();
+					MessageType type = (MessageType)Enum.Parse(typeof(MessageType), first);
+					byte[] payload = rest.Skip(1).SelectMany(w => BitConverter.GetBytes(number(w))).ToArray();
 					send(type, payload.Length == 0 ? null : payload);
 					break;
 				case "quit":
@@ -221,7 +375,7 @@ namespace TabletStandIn
 					Environment.Exit(0);
 					break;
 				default:
-					say("commands: begin | send TYPE [uint...] | quit");
+					Console.WriteLine(help_);
 					break;
 			}
 		}
