@@ -48,7 +48,7 @@ namespace FaceCooperation.Tests
 	/// ProcessingManager joined as MainManager joins it, after the tablet's startup, with the test
 	/// playing the tablet and the simulator's reader.
 	/// </summary>
-	public class Customer : IDisposable
+	public class Customer : TabletPeer, IDisposable
 	{
 		static int count_ = 0;
 		public UiOrchestratorTest ui_ = new UiOrchestratorTest();
@@ -59,8 +59,7 @@ namespace FaceCooperation.Tests
 		public ProcessingManager processing_;
 		public SystemTimerImpl timer_ = new SystemTimerImpl();
 		public MessageDispatcher dispatcher_ = new MessageDispatcher();
-		public Messaging pc_, tablet_;
-		public BlockingCollection<Tuple<MessageType, byte[]>> fromPc_ = new BlockingCollection<Tuple<MessageType, byte[]>>();
+		public Messaging pc_;
 		public TaskCompletionSource<bool> tabletReset_ = new TaskCompletionSource<bool>();
 
 		public Customer(Mode mode = Mode.UNASSISTED_FULL, bool start = true)
@@ -92,22 +91,6 @@ namespace FaceCooperation.Tests
 			processing_.stop();
 			pc_.stop();
 			tablet_.stop();
-		}
-
-		public void send(MessageType type, byte[] payload = null)
-		{
-			tablet_.sendMessage(type, payload);
-		}
-
-		public byte[] expect(MessageType type)
-		{
-			Tuple<MessageType, byte[]> message;
-			while (fromPc_.TryTake(out message, 20000))
-			{
-				if (message.Item1 == type)
-					return message.Item2;
-			}
-			throw new TimeoutException("no " + type);
 		}
 
 		public static bool waitFor(Func<bool> condition)

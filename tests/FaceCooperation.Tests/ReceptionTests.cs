@@ -15,7 +15,32 @@ namespace FaceCooperation.Tests
 	/// The managers joined as MainManager joins them, over the in-process link, with the test
 	/// playing the tablet; in a folder of their own, as the program runs in its own.
 	/// </summary>
-	public class Reception : IDisposable
+	public class TabletPeer
+	{
+		public Messaging tablet_;
+		public BlockingCollection<Tuple<MessageType, byte[]>> fromPc_ = new BlockingCollection<Tuple<MessageType, byte[]>>();
+
+		public void send(MessageType type, byte[] payload = null)
+		{
+			tablet_.sendMessage(type, payload);
+		}
+
+		/// <summary>
+		/// The next message of that type from the PC; others before it are passed over.
+		/// </summary>
+		public byte[] expect(MessageType type)
+		{
+			Tuple<MessageType, byte[]> message;
+			while (fromPc_.TryTake(out message, 20000))
+			{
+				if (message.Item1 == type)
+					return message.Item2;
+			}
+			throw new TimeoutException("no " + type);
+		}
+	}
+
+	public class Reception : TabletPeer, IDisposable
 	{
 		static int count_ = 0;
 		string saved_ = Directory.GetCurrentDirectory();
@@ -30,8 +55,7 @@ namespace FaceCooperation.Tests
 		public StartupManager startup_;
 		public ProcessingManager processing_;
 		public MessageDispatcher dispatcher_ = new MessageDispatcher();
-		public Messaging pc_, tablet_;
-		public BlockingCollection<Tuple<MessageType, byte[]>> fromPc_ = new BlockingCollection<Tuple<MessageType, byte[]>>();
+		public Messaging pc_;
 		public TaskCompletionSource<bool> started_ = new TaskCompletionSource<bool>();
 
 		public Reception()
@@ -79,24 +103,6 @@ namespace FaceCooperation.Tests
 			try { Directory.Delete(folder_, true); } catch (IOException) { }
 		}
 
-		public void send(MessageType type, byte[] payload = null)
-		{
-			tablet_.sendMessage(type, payload);
-		}
-
-		/// <summary>
-		/// The next message of that type from the PC; others before it are passed over.
-		/// </summary>
-		public byte[] expect(MessageType type)
-		{
-			Tuple<MessageType, byte[]> message;
-			while (fromPc_.TryTake(out message, 20000))
-			{
-				if (message.Item1 == type)
-					return message.Item2;
-			}
-			throw new TimeoutException("no " + type);
-		}
 
 		static byte[] text(string value)
 		{
