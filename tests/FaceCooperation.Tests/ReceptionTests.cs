@@ -57,6 +57,7 @@ namespace FaceCooperation.Tests
 		public MessageDispatcher dispatcher_ = new MessageDispatcher();
 		public Messaging pc_;
 		public TaskCompletionSource<bool> started_ = new TaskCompletionSource<bool>();
+		public int screenFlags_;
 
 		public Reception()
 		{
@@ -134,7 +135,7 @@ namespace FaceCooperation.Tests
 			handshakeToUpdates(tabletId);
 			Assert.Equal(0u, BitConverter.ToUInt32(expect(MessageType.UpdateInfo), 0));
 			send(MessageType.TabletInitFinished);
-			expect(MessageType.StartupTranslations);
+			screenFlags_ = BitConverter.ToInt32(expect(MessageType.StartupScreenConfiguration), 0);
 			Assert.Equal((uint)Mode.UNASSISTED_FULL, BitConverter.ToUInt32(expect(MessageType.SetMode), 0));
 			send(MessageType.TabletSetupComplete);
 			Assert.True(started_.Task.Wait(20000));
@@ -153,8 +154,11 @@ namespace FaceCooperation.Tests
 		{
 			using (var reception = new Reception())
 			{
+				reception.config_.randomizePinNumbers = false;
+				reception.config_.usePeepPreventionGrids = true;
 				reception.handshake(1234);
 				Assert.Equal(3000u, reception.config_.tabletVersionInt);
+				Assert.Equal(0x2, reception.screenFlags_ & 0x3);
 				Assert.Contains("tablet log", File.ReadAllText(Directory.GetFiles("logs", "TabletLog_*.txt").Single()));
 			}
 		}
