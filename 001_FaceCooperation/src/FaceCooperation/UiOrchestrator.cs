@@ -86,10 +86,6 @@ namespace FaceCooperation {
 
         public override void displayLoading() {
             // The dialog is shown through the UI thread's scheduler, whichever thread calls.
-            if (this.uiTaskScheduler_ == null) {
-                this.uiTaskScheduler_ = TaskScheduler.FromCurrentSynchronizationContext();
-            }
-
             Task.Factory.StartNew((Action)(() => {
                 // Only one dialog at a time: any dialog still open is closed before a new one is
                 // shown.
