@@ -12,7 +12,7 @@ namespace FaceCooperation.Tests
 {
 	public class CommunicationsTests
 	{
-		static bool waitFor(Func<bool> condition, int millisec = 30000)
+		public static bool waitFor(Func<bool> condition, int millisec = 30000)
 		{
 			var watch = Stopwatch.StartNew();
 			while (!condition())

@@ -85,9 +85,7 @@ namespace FaceCooperation.Tests
 				Assert.True(CommunicationsTests.waitConnected(() => pc.isConnected() && tablet.isConnected()));
 				tablet.sendMessage(MessageType.TabletBeginStartup, new byte[] { 1, 2 });
 				tablet.sendMessage(MessageType.TabletBeginStartup, BitConverter.GetBytes(4321));
-				var watch = System.Diagnostics.Stopwatch.StartNew();
-				while (!received.Any(m => m.Item1 == MessageType.StartupPcIsReady) && watch.ElapsedMilliseconds < 10000)
-					Thread.Sleep(10);
+				CommunicationsTests.waitFor(() => received.Any(m => m.Item1 == MessageType.StartupPcIsReady), 10000);
 				Thread.Sleep(300);
 
 				var answers = received.Where(m => m.Item1 == MessageType.StartupPcIsReady).ToList();

@@ -95,14 +95,7 @@ namespace FaceCooperation.Tests
 
 		public static bool waitFor(Func<bool> condition)
 		{
-			var watch = System.Diagnostics.Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > 20000)
-					return false;
-				Thread.Sleep(20);
-			}
-			return true;
+			return CommunicationsTests.waitFor(condition, 20000);
 		}
 
 		/// <summary>

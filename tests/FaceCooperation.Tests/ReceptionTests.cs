@@ -139,9 +139,7 @@ namespace FaceCooperation.Tests
 			Assert.Equal((uint)Mode.UNASSISTED_FULL, BitConverter.ToUInt32(expect(MessageType.SetMode), 0));
 			send(MessageType.TabletSetupComplete);
 			Assert.True(started_.Task.Wait(20000));
-			var watch = System.Diagnostics.Stopwatch.StartNew();
-			while (tracking_.state != TabletState.WaitingForCustomer && watch.ElapsedMilliseconds < 10000)
-				System.Threading.Thread.Sleep(20);
+			CommunicationsTests.waitFor(() => tracking_.state == TabletState.WaitingForCustomer, 10000);
 			Assert.Equal(TabletState.WaitingForCustomer, tracking_.state);
 		}
 	}
