@@ -6,7 +6,6 @@
  * byte written is answered by one sampled byte, as the device does in that mode.
  * Trace: standard error, or the file named by FTD2XX_STUB_LOG.
  */
-#include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -20,23 +19,9 @@ typedef int32_t FT_STATUS;
 
 static int32_t last_written = 0;
 
-static void trace(const char *format, ...)
-{
-	const char *path = getenv("FTD2XX_STUB_LOG");
-	FILE *out = path && *path ? fopen(path, "a") : stderr;
-	if (!out)
-		out = stderr;
-	va_list args;
-	va_start(args, format);
-	fprintf(out, "ftd2xx stand-in: ");
-	vfprintf(out, format, args);
-	fprintf(out, "\n");
-	va_end(args);
-	if (out != stderr)
-		fclose(out);
-	else
-		fflush(out);
-}
+#define TRACE_NAME "ftd2xx stand-in"
+#define TRACE_LOG_VARIABLE "FTD2XX_STUB_LOG"
+#include "stub_trace.h"
 
 static const char *register_name(unsigned char address)
 {

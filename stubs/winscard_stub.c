@@ -10,7 +10,6 @@
  *   WINSCARD_STUB_CARD     a file; a card is in the reader while it exists (unset: always in)
  *   WINSCARD_STUB_LOG      a file that receives the trace of calls (default: standard error)
  */
-#include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -53,23 +52,9 @@ typedef struct {
 	DWORD cbPciLength;
 } SCARD_IO_REQUEST;
 
-static void trace(const char *format, ...)
-{
-	const char *path = getenv("WINSCARD_STUB_LOG");
-	FILE *out = path && *path ? fopen(path, "a") : stderr;
-	if (!out)
-		out = stderr;
-	va_list args;
-	va_start(args, format);
-	fprintf(out, "winscard stand-in: ");
-	vfprintf(out, format, args);
-	fprintf(out, "\n");
-	va_end(args);
-	if (out != stderr)
-		fclose(out);
-	else
-		fflush(out);
-}
+#define TRACE_NAME "winscard stand-in"
+#define TRACE_LOG_VARIABLE "WINSCARD_STUB_LOG"
+#include "stub_trace.h"
 
 static const char *readers(void)
 {
