@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -12,16 +13,12 @@ using Xunit;
 namespace FaceCooperation.Tests
 {
 	/// <summary>
-	/// The simulator, noting the PINs and records it is given.
+	/// The program's engine, noting the PINs and records it is given.
 	/// </summary>
-	public class RecordingEngine : OnshiAuthEngineTest
+	public class RecordingEngine : OnshiAuthEngineImpl
 	{
 		public ConcurrentQueue<string> pins_ = new ConcurrentQueue<string>();
 		public ConcurrentQueue<bool[]> records_ = new ConcurrentQueue<bool[]>();
-
-		public RecordingEngine() : base(false)
-		{
-		}
 
 		public override Task<Tuple<OnshiError, string>> PinAuthAsync(string readerName, string pin, CancellationToken token)
 		{
@@ -259,13 +256,40 @@ namespace FaceCooperation.Tests
 			}
 		}
 
+		/// <summary>
+		/// Run in a folder of its own, holding the service's files in onshi/ as the program's does.
+		/// </summary>
 		[Fact]
-		public void TermsConfirmationWithNothingNewer()
+		public void TermsConfirmationUpdatesOnlyNewerTerms()
 		{
-			using (var customer = new Customer())
+			string saved = Directory.GetCurrentDirectory();
+			string folder = Path.Combine(Path.GetTempPath(), "terms-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(folder, "Properties"));
+			Directory.CreateDirectory(Path.Combine(folder, "onshi"));
+			Directory.SetCurrentDirectory(folder);
+			try
 			{
-				customer.send(MessageType.TermsComfirm);
-				customer.expect(MessageType.TermsUpdateCancel);
+				using (var customer = new Customer())
+				{
+					customer.send(MessageType.TermsComfirm);
+					customer.expect(MessageType.TermsUpdateCancel);
+
+					File.WriteAllText(Path.Combine("onshi", "ATL_MNP_INFO"), "V000002.resx");
+					File.WriteAllText(Path.Combine("onshi", "ATL_MNP_MSG"), "<root>規約 2</root>");
+					customer.send(MessageType.TermsComfirm);
+					Assert.Equal("<root>規約 2</root>", Encoding.UTF8.GetString(customer.expect(MessageType.TermsUpdateNeeds)));
+					Assert.Equal("2", File.ReadAllText(Path.Combine("Properties", "terms_ver.txt")));
+
+					File.WriteAllText(Path.Combine("onshi", "ATL_MNP_MSG"), "<root>規約 3</root>");
+					customer.send(MessageType.TermsComfirm);
+					customer.expect(MessageType.TermsUpdateCancel);
+					Assert.Equal("<root>規約 2</root>", File.ReadAllText(Path.Combine("Properties", "terms.resx")));
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+				Directory.Delete(folder, true);
 			}
 		}
 
