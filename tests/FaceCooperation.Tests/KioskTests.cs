@@ -109,21 +109,17 @@ namespace FaceCooperation.Tests
 	[Collection("reader")]
 	public class ConfigTests : IDisposable
 	{
-		string saved_ = Directory.GetCurrentDirectory();
-		string folder_ = Path.Combine(Path.GetTempPath(), "config-" + Guid.NewGuid().ToString("N"));
+		WorkFolder folder_ = new WorkFolder("Properties");
 
 		public ConfigTests()
 		{
-			Directory.CreateDirectory(Path.Combine(folder_, "Properties"));
-			Directory.SetCurrentDirectory(folder_);
 			File.WriteAllText("targetVer.ini", "3010000\n");
 			File.WriteAllText(Path.Combine("Properties", "terms_ver.txt"), "7\n");
 		}
 
 		public void Dispose()
 		{
-			Directory.SetCurrentDirectory(saved_);
-			Directory.Delete(folder_, true);
+			folder_.Dispose();
 		}
 
 		[Fact]

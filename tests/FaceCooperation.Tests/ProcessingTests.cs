@@ -262,34 +262,22 @@ namespace FaceCooperation.Tests
 		[Fact]
 		public void TermsConfirmationUpdatesOnlyNewerTerms()
 		{
-			string saved = Directory.GetCurrentDirectory();
-			string folder = Path.Combine(Path.GetTempPath(), "terms-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Path.Combine(folder, "Properties"));
-			Directory.CreateDirectory(Path.Combine(folder, "onshi"));
-			Directory.SetCurrentDirectory(folder);
-			try
+			using (new WorkFolder("Properties", "onshi"))
+			using (var customer = new Customer())
 			{
-				using (var customer = new Customer())
-				{
-					customer.send(MessageType.TermsComfirm);
-					customer.expect(MessageType.TermsUpdateCancel);
+				customer.send(MessageType.TermsComfirm);
+				customer.expect(MessageType.TermsUpdateCancel);
 
-					File.WriteAllText(Path.Combine("onshi", "ATL_MNP_INFO"), "V000002.resx");
-					File.WriteAllText(Path.Combine("onshi", "ATL_MNP_MSG"), "<root>規約 2</root>");
-					customer.send(MessageType.TermsComfirm);
-					Assert.Equal("<root>規約 2</root>", Encoding.UTF8.GetString(customer.expect(MessageType.TermsUpdateNeeds)));
-					Assert.Equal("2", File.ReadAllText(Path.Combine("Properties", "terms_ver.txt")));
+				File.WriteAllText(Path.Combine("onshi", "ATL_MNP_INFO"), "V000002.resx");
+				File.WriteAllText(Path.Combine("onshi", "ATL_MNP_MSG"), "<root>規約 2</root>");
+				customer.send(MessageType.TermsComfirm);
+				Assert.Equal("<root>規約 2</root>", Encoding.UTF8.GetString(customer.expect(MessageType.TermsUpdateNeeds)));
+				Assert.Equal("2", File.ReadAllText(Path.Combine("Properties", "terms_ver.txt")));
 
-					File.WriteAllText(Path.Combine("onshi", "ATL_MNP_MSG"), "<root>規約 3</root>");
-					customer.send(MessageType.TermsComfirm);
-					customer.expect(MessageType.TermsUpdateCancel);
-					Assert.Equal("<root>規約 2</root>", File.ReadAllText(Path.Combine("Properties", "terms.resx")));
-				}
-			}
-			finally
-			{
-				Directory.SetCurrentDirectory(saved);
-				Directory.Delete(folder, true);
+				File.WriteAllText(Path.Combine("onshi", "ATL_MNP_MSG"), "<root>規約 3</root>");
+				customer.send(MessageType.TermsComfirm);
+				customer.expect(MessageType.TermsUpdateCancel);
+				Assert.Equal("<root>規約 2</root>", File.ReadAllText(Path.Combine("Properties", "terms.resx")));
 			}
 		}
 

@@ -12,6 +12,30 @@ using Xunit;
 namespace FaceCooperation.Tests
 {
 	/// <summary>
+	/// A new folder made the current one, with the given subfolders, as the program runs in its
+	/// own; the former current folder comes back, and the folder goes, at Dispose.
+	/// </summary>
+	public class WorkFolder : IDisposable
+	{
+		string saved_ = Directory.GetCurrentDirectory();
+		string path_ = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid().ToString("N"));
+
+		public WorkFolder(params string[] subfolders)
+		{
+			Directory.CreateDirectory(path_);
+			foreach (string sub in subfolders)
+				Directory.CreateDirectory(Path.Combine(path_, sub));
+			Directory.SetCurrentDirectory(path_);
+		}
+
+		public void Dispose()
+		{
+			Directory.SetCurrentDirectory(saved_);
+			try { Directory.Delete(path_, true); } catch (IOException) { }
+		}
+	}
+
+	/// <summary>
 	/// The managers joined as MainManager joins them, over the in-process link, with the test
 	/// playing the tablet; in a folder of their own, as the program runs in its own.
 	/// </summary>
@@ -43,8 +67,7 @@ namespace FaceCooperation.Tests
 	public class Reception : TabletPeer, IDisposable
 	{
 		static int count_ = 0;
-		string saved_ = Directory.GetCurrentDirectory();
-		public string folder_ = Path.Combine(Path.GetTempPath(), "reception-" + Guid.NewGuid().ToString("N"));
+		WorkFolder folder_ = new WorkFolder("Properties", "UwpUpdate", "OsUpdate", "logs");
 
 		public UiOrchestratorTest ui_ = new UiOrchestratorTest();
 		public Config config_;
@@ -61,11 +84,8 @@ namespace FaceCooperation.Tests
 
 		public Reception()
 		{
-			foreach (string sub in new[] { "Properties", "UwpUpdate", "OsUpdate", "logs" })
-				Directory.CreateDirectory(Path.Combine(folder_, sub));
-			File.WriteAllText(Path.Combine(folder_, "Properties", "message.resx"), "<root/>");
-			File.WriteAllText(Path.Combine(folder_, "Properties", "terms.resx"), "<root/>");
-			Directory.SetCurrentDirectory(folder_);
+			File.WriteAllText(Path.Combine("Properties", "message.resx"), "<root/>");
+			File.WriteAllText(Path.Combine("Properties", "terms.resx"), "<root/>");
 
 			config_ = new Config { readerName = "MATSUMURA EXC-9000CR 0", tabletLogPath = "logs" };
 			var api = new ApiRequest(config_, engine_);
@@ -100,8 +120,7 @@ namespace FaceCooperation.Tests
 			processing_.stop();
 			pc_.stop();
 			tablet_.stop();
-			Directory.SetCurrentDirectory(saved_);
-			try { Directory.Delete(folder_, true); } catch (IOException) { }
+			folder_.Dispose();
 		}
 
 

@@ -16,19 +16,11 @@ namespace FaceCooperation.Tests
 	[Collection("reader")]
 	public class WindowTests : IDisposable
 	{
-		string saved_ = Directory.GetCurrentDirectory();
-		string folder_ = Path.Combine(Path.GetTempPath(), "window-" + Guid.NewGuid().ToString("N"));
-
-		public WindowTests()
-		{
-			Directory.CreateDirectory(folder_);
-			Directory.SetCurrentDirectory(folder_);
-		}
+		WorkFolder folder_ = new WorkFolder();
 
 		public void Dispose()
 		{
-			Directory.SetCurrentDirectory(saved_);
-			try { Directory.Delete(folder_, true); } catch (IOException) { }
+			folder_.Dispose();
 		}
 
 		static Form host_;
