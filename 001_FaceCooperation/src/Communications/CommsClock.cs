@@ -15,9 +15,8 @@ namespace Communications
 		override
 		public double nowMillisec()
 		{
-			// Divides raw ticks by 10000, which gives milliseconds only when the tick rate is 10
-			// MHz.
-			return Stopwatch.GetTimestamp() / 10000.0;
+			// Raw ticks scaled by the timer's own tick rate, whatever it is.
+			return Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency;
 		}
 	}
 

@@ -43,9 +43,9 @@ namespace Communications
 					fileHandle_.Close();
 					fileHandle_ = null;
 				}
-				filename_ = newFilename;
 				// Opened in append mode, so restarts on the same day extend the existing file.
 				fileHandle_ = new System.IO.StreamWriter( newFilename, true);
+				filename_ = newFilename;
 			}
 
 			formatProvider_.Format(logEvent, fileHandle_);

@@ -43,6 +43,7 @@ namespace Communications
 				if (hasTargetPort == false)
 				{
 					Log.diag("Unnknown port：" + config_.commPort_);
+					device_ = null;
 					return false;
 				}
 
@@ -65,6 +66,7 @@ namespace Communications
 				Log.diag("Failed to open:" + config_.commPort_ + " Error:" + e.ToString());
 				if (device_.IsOpen)
 					device_.Close();
+				device_ = null;
 			}
 
 			return false;
@@ -107,10 +109,11 @@ namespace Communications
 			// Serialises with read and readAll, which also pop from the buffer under this
 			// semaphore.
 			mutex_.Wait();
-			int readBytes = device_.BytesToRead;
-			byte[] buffer = new byte[readBytes];
+			byte[] buffer;
 			try
 			{
+				int readBytes = device_.BytesToRead;
+				buffer = new byte[readBytes];
 				device_.Read(buffer, 0, readBytes);
 			}
 			catch

@@ -584,6 +584,7 @@ namespace Communications
             if (state_ != SessionState.Disconnected)
             {
                 handleShutdown( );
+                state_ = SessionState.Disconnected;
             }
         }
 
