@@ -1,14 +1,52 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Communications;
 using Messaging_Enums;
 using Xunit;
 
 namespace FaceCooperation.Tests
 {
+	/// <summary>
+	/// The simulator, failing as an engine does on a transport fault.
+	/// </summary>
+	public class ThrowingEngine : OnshiAuthEngineTest
+	{
+		public ThrowingEngine() : base(false) { }
+
+		public override OnshiError CheckCard(string readerName, Action<string> callback, CancellationToken token)
+		{
+			throw new IOException("reader unplugged");
+		}
+
+		public override OnshiError GetRemainingPinInputs(string readerName, out uint remainNumber)
+		{
+			throw new IOException("reader unplugged");
+		}
+
+		public override OnshiError CheckSP(string readerName, string pairReaderName, uint selectedAuthType, Action<string> callback, CancellationToken token)
+		{
+			throw new IOException("reader unplugged");
+		}
+
+		public override Task<OnshiError> RecordInsuranceAsync(string readerName, string insuranceId, bool bioAuthResult,
+			bool diagnosisConsentFlag, bool diseasesConsentFlag, bool healthConsentFlag, bool limitConsentFlag,
+			bool pharmConsentFlag, bool surgicalInfoConsentFlag, PrescriptionType prescriptionType, List<string> selectedPrescriptions,
+			bool publicExpenseInfoConsFlg, string verificationNumberB, bool inclusiveConsentFlg, bool consentInheritanceFlg,
+			List<string> selectedReferrals, AuthType authType, List<string> selectedMedicalExpenseSubsidy, CancellationToken token)
+		{
+			throw new IOException("service unreachable");
+		}
+	}
+
+	[Collection("reader")]
 	public class ApiRequestTests
 	{
 		static ApiRequest request(out OnshiAuthEngineTest engine)
@@ -55,6 +93,80 @@ namespace FaceCooperation.Tests
 			var result = api.PinAuthAsync(engine.testingState.correctPin).Result;
 			Assert.Equal(expected, result.err);
 			Assert.Equal(flag, result.errFlag);
+		}
+
+		[Fact]
+		public void EngineFailuresAreReportedAsErrors()
+		{
+			var api = new ApiRequest(new Config { readerName = "MATSUMURA EXC-9000CR 0" }, new ThrowingEngine());
+			Assert.Equal(ErrorCode.ErrorCode1901, api.CheckCard(() => Task.CompletedTask).Result);
+			Assert.False(api.checkCardCallbackSet);
+			Assert.Equal(ErrorCode.ErrorCode1901, api.GetRemainingPinInput(ejectCheckFlag: true).Result.Item1);
+			Assert.Equal(ErrorCode.ErrorCode1901, api.CheckSP(AuthType.Iphone, name => { }).Result);
+			Assert.Equal(ErrorCode.ErrorCode1901, api.RecordInsuranceAsync("ABCDEF123", true, true, true, true, false, true, true,
+				default(PrescriptionType), new List<string>(), false, "", false, false, new List<string>(), AuthType.Card, new List<string>()).Result);
+		}
+
+		/// <summary>
+		/// The reader stand-in has no card while the file it is given is absent.
+		/// </summary>
+		[Fact]
+		public void CardRemovalCheckReturnsAtOnceFromAnEmptyReader()
+		{
+			var api = request(out var engine);
+			Environment.SetEnvironmentVariable("WINSCARD_STUB_CARD", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+			try
+			{
+				Assert.True(Task.Run(() => api.RemoveCardCheck()).Wait(5000));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("WINSCARD_STUB_CARD", null);
+			}
+		}
+	}
+
+	/// <summary>
+	/// The OCR helper's PIN, served on its port by the test, in a folder of its own so that the
+	/// helper's restart after a failure finds nothing to start.
+	/// </summary>
+	[Collection("reader")]
+	public class OcrEngineTests
+	{
+		static (ErrorCode, byte[]) readPin(params string[] segments)
+		{
+			using (new WorkFolder())
+			{
+				var listener = new TcpListener(IPAddress.Loopback, 9999);
+				listener.Start();
+				try
+				{
+					var reading = new OCREngine().getPortraitPin();
+					using (TcpClient helper = listener.AcceptTcpClient())
+					{
+						foreach (string segment in segments)
+						{
+							helper.GetStream().Write(Encoding.ASCII.GetBytes(segment), 0, segment.Length);
+							Thread.Sleep(300);
+						}
+					}
+					return reading.Result;
+				}
+				finally
+				{
+					listener.Stop();
+				}
+			}
+		}
+
+		[Fact]
+		public void PinIsReadWholeOrNotAtAll()
+		{
+			var (err, pin) = readPin("1234567", "8901234");
+			Assert.Equal(ErrorCode.NoError, err);
+			Assert.Equal("12345678901234", Encoding.ASCII.GetString(pin));
+
+			Assert.Equal((ErrorCode.OCRPinReadFailed, (byte[])null), readPin("1234567"));
 		}
 	}
 
@@ -151,6 +263,12 @@ namespace FaceCooperation.Tests
 			Assert.Equal("SP reader", loaded.pairReaderName);
 			Assert.Equal(3010000u, loaded.targetVersion);
 			Assert.Equal(7u, loaded.current_termsVer);
+
+			loaded.UpdatePassword("パスワード2");
+			Assert.DoesNotContain("パスワード2", File.ReadAllText("card_reader_conf.ini"));
+			var updated = new Config();
+			Assert.True(updated.load());
+			Assert.Equal("パスワード2", updated.passWord);
 		}
 
 		[Fact]

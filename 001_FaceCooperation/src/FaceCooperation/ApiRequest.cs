@@ -233,7 +233,7 @@ namespace FaceCooperation
         }
 
         /// <summary>
-        /// retCode starts at E_SUCCESS. If the engine throws, the method reports NoError with
+        /// retCode starts at E_SUCCESS. If the engine throws, the method reports an error with
         /// version 0.
         /// </summary>
         public async Task<ValueTuple<ErrorCode, uint>> GetVersionInfo()
@@ -242,7 +242,7 @@ namespace FaceCooperation
             OnshiError retCode = OnshiError.E_SUCCESS;
 
             await apiLock.WaitAsync(); try { retCode = onshiAuthEngine_.GetVersionInfo(config_.readerName, out version); }
-            catch { Log.diag("ApiRequest::GetVersionInfo failed"); }
+            catch { Log.diag("ApiRequest::GetVersionInfo failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (retCode == OnshiError.E_SUCCESS)
@@ -274,11 +274,11 @@ namespace FaceCooperation
             string dataOfExpiry = "";
             OnshiError retCode = OnshiError.E_SUCCESS;
 
-            // As in GetVersionInfo, retCode starts as E_SUCCESS, so an exception from the engine
-            // ends up reported as NoError with dataOfExpiry still "".
+            // As in GetVersionInfo, an exception from the engine ends up reported as an error with
+            // dataOfExpiry still "".
             await apiLock.WaitAsync();
             try { retCode = onshiAuthEngine_.GetCertificateExpiry(config_.readerName, out dataOfExpiry); }
-            catch { Log.diag("ApiRequest::GetCertificateExpiry failed"); }
+            catch { Log.diag("ApiRequest::GetCertificateExpiry failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (retCode == OnshiError.E_SUCCESS)
@@ -318,10 +318,9 @@ namespace FaceCooperation
 
             await apiLock.WaitAsync();
             bool resultOut = false;
-            // If the engine throws, retCode stays E_SUCCESS, so the method returns NoError with
-            // resultOut still false.
+            // If the engine throws, the method returns an error with resultOut still false.
             try { retCode = onshiAuthEngine_.GetRefillPrescriptionInfo(config_.readerName, insuranceId, out resultOut); }
-            catch { Log.diag("ApiRequest::GetRefillPrescriptionInfo failed"); }
+            catch { Log.diag("ApiRequest::GetRefillPrescriptionInfo failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (retCode == OnshiError.E_SUCCESS)
@@ -348,10 +347,9 @@ namespace FaceCooperation
 
             await apiLock.WaitAsync();
             string resultOut = "";
-            // If the engine throws, retCode stays E_SUCCESS, so the method returns NoError with an
-            // empty code.
+            // If the engine throws, the method returns an error with an empty code.
             try { retCode = onshiAuthEngine_.GetPointTableCode(config_.readerName, out resultOut); }
-            catch { Log.diag("ApiRequest::GetPointTableCode failed"); }
+            catch { Log.diag("ApiRequest::GetPointTableCode failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (retCode == OnshiError.E_SUCCESS)
@@ -382,10 +380,9 @@ namespace FaceCooperation
             await apiLock.WaitAsync();
             bool resultOut = false;
             string uuidOut = "";
-            // If the engine throws, retCode stays E_SUCCESS, so the method returns NoError with
-            // false and an empty uuid.
+            // If the engine throws, the method returns an error with false and an empty uuid.
             try { retCode = onshiAuthEngine_.GetPublicExpenseInfoExists(config_.readerName, insuranceId, out resultOut, out uuidOut); }
-            catch { Log.diag("ApiRequest::GetPublicExpenseInfoExists failed"); }
+            catch { Log.diag("ApiRequest::GetPublicExpenseInfoExists failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (retCode == OnshiError.E_SUCCESS)
@@ -416,10 +413,9 @@ namespace FaceCooperation
 
             await apiLock.WaitAsync();
             string resultOut = "";
-            // If the engine throws, retCode stays E_SUCCESS, so the method returns NoError with an
-            // empty string.
+            // If the engine throws, the method returns an error with null.
             try { retCode = onshiAuthEngine_.GetVerificationNumberB(config_.readerName, insuranceId, out resultOut); }
-            catch { Log.diag("ApiRequest::GetPublicExpenseInfoExists failed"); }
+            catch { Log.diag("ApiRequest::GetPublicExpenseInfoExists failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
             if (retCode == OnshiError.E_SUCCESS)
             {
@@ -686,6 +682,7 @@ namespace FaceCooperation
             catch
             {
                 Log.diag("ApiRequest::CheckCard failed");
+                retCode = OnshiError.apiAccessErrorCode;
             }
             apiLock.Release();
 
@@ -808,10 +805,9 @@ namespace FaceCooperation
 
             await apiLock.WaitAsync();
             // The OM001 line is logged after the engine call returns, so it is skipped if the call
-            // throws. retCode stays E_SUCCESS in that case, and the method then reports NoError
-            // with 0 remaining.
+            // throws. The method then reports an error with 0 remaining.
             try { retCode = onshiAuthEngine_.GetRemainingPinInputs(config_.readerName, out remainNumber); if (!ejectCheckFlag) Log.info(LogMessage.Default.OM001.Replace("{1}", "GetRemainingPinInputs").Replace("{2}", "readerName: " + config_.readerName), "PC"); }
-            catch { Log.diag("ApiRequest::GetRemainingPinInput failed"); }
+            catch { Log.diag("ApiRequest::GetRemainingPinInput failed"); retCode = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (cancelToken_.IsCancellationRequested)
@@ -1468,8 +1464,7 @@ namespace FaceCooperation
 
         /// <summary>
         /// Creates a fresh token source before the call, which drops any cancel requested earlier.
-        /// Exceptions are swallowed silently, and onshiError stays E_SUCCESS, so a thrown call is
-        /// reported as NoError.
+        /// A thrown call is reported as an error.
         /// </summary>
         public async Task<ErrorCode> CheckSP(AuthType selectedAuthType, Action<string> callback)
         {
@@ -1481,7 +1476,7 @@ namespace FaceCooperation
             {
                 onshiError = onshiAuthEngine_.CheckSP(config_.readerName, config_.pairReaderName, (uint)selectedAuthType, callback, cancelToken_.Token);
             }
-            catch { }
+            catch { onshiError = OnshiError.apiAccessErrorCode; }
             apiLock.Release();
 
             if (cancelToken_.IsCancellationRequested || onshiError == OnshiError.E_REQUEST_WAS_CANCELLED)
@@ -1715,7 +1710,7 @@ namespace FaceCooperation
                     string id = row["id"].ToString();
                     if (!name.Contains("EXC-9000CR") && !name.Contains("Port/PaSoRi"))
                     {
-                        cardList.Add(name, id);
+                        cardList[name] = id;
                     }
                 }
             }
@@ -1778,7 +1773,7 @@ namespace FaceCooperation
         /// <summary>
         /// Submits the visit record. It passes CancellationToken.None, so cancel() does not stop
         /// the submission, though cancel() still waits for it through apiLock. If the engine
-        /// throws, retCode stays E_SUCCESS and the result is reported as NoError.
+        /// throws, the result is reported as an error.
         /// </summary>
         public async Task<ErrorCode> RecordInsuranceAsync(
             string insuranceId,
@@ -1828,6 +1823,7 @@ namespace FaceCooperation
             catch
             {
                 Log.diag("ApiRequest::GetPortraitR failed");
+                retCode = OnshiError.apiAccessErrorCode;
             }
             apiLock.Release();
 

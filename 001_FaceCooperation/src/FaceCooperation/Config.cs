@@ -330,7 +330,7 @@ namespace FaceCooperation
             }
             try {
                 pairReaderId = iniOperation.GetValueString(settingSection, "pairReaderId", cardReaderConfFile);
-                if (string.IsNullOrEmpty(pairReaderName)) {
+                if (string.IsNullOrEmpty(pairReaderId)) {
                     iniOperation.SetValue(settingSection, "pairReaderId", pairReaderId, cardReaderConfFile);
                 }
                 Communications.Log.info("(ConfigLoad) pairReaderId: " + pairReaderId, "PC");
@@ -568,11 +568,11 @@ namespace FaceCooperation
         }
 
         /// <summary>
-        /// Writes the value as given; load decrypts "status", so this value must already be
-        /// encrypted.
+        /// Takes the plain password and writes it encrypted, as save does, since load decrypts
+        /// "status".
         /// </summary>
         public void UpdatePassword(string value) {
-            WriteIniInfo(value, "status");
+            WriteIniInfo(AesEngine.encrypt(value, cryptoKey), "status");
             passWord = value;
         }
 

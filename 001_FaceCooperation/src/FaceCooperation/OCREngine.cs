@@ -71,9 +71,16 @@ namespace FaceCooperation
 
                     int pinCodeLength = 14;
                     byte[] recieveBuffer = new byte[pinCodeLength];
-                    // A single receive may return fewer than 14 bytes; the rest of the buffer then
-                    // stays zero.
-                    var recieveLn = await socket.ReceiveAsync(new ArraySegment<byte>(recieveBuffer, 0, pinCodeLength), SocketFlags.None);
+                    // A receive may return fewer than 14 bytes, so it is repeated until all have
+                    // come; a connection closed before that is a failure.
+                    int recieveLn = 0, segmentLn = 1;
+                    while (recieveLn < pinCodeLength && segmentLn > 0) {
+                        segmentLn = await socket.ReceiveAsync(new ArraySegment<byte>(recieveBuffer, recieveLn, pinCodeLength - recieveLn), SocketFlags.None);
+                        recieveLn += segmentLn;
+                    }
+                    if (recieveLn < pinCodeLength) {
+                        throw new IOException("PIN cut short: " + recieveLn + " bytes");
+                    }
                     var recieveMsg = Encoding.ASCII.GetString(recieveBuffer, 0, recieveBuffer.Length);
                     portraitPin = recieveBuffer;
 

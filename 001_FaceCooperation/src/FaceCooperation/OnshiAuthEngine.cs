@@ -66,9 +66,9 @@ namespace FaceCooperation {
                             return readerName;
                         }
 
-                        // Also an auto-allocate request; it is shared across loop passes, so each
-                        // device id buffer is freed in the inner finally before the next reader is
-                        // tried.
+                        // Also an auto-allocate request; each call replaces it with the length, so it
+                        // is set again for every reader, and each device id buffer is freed in the
+                        // inner finally before the next reader is tried.
                         uint requiredLength = uint.MaxValue;
                         for (int i = 0; i != readerNames.Count; i++) {
                             // Readers matching this name are accepted only when their device
@@ -77,6 +77,7 @@ namespace FaceCooperation {
                             if (readerNames[i].Contains("Sony FeliCa Port/PaSoRi 3.0")) {
                                 IntPtr pDeviceInstanceId = IntPtr.Zero;
                                 try {
+                                    requiredLength = uint.MaxValue;
                                     nReturn = SmartCardApi.SCardGetReaderDeviceInstanceId(
                                         hContext,
                                         readerNames[i],
@@ -144,8 +145,8 @@ namespace FaceCooperation {
 
         public abstract OnshiError CheckCardEject(string readerName);
         /// <summary>
-        /// Blocks until the card is taken out of the reader. Context or status failures are logged
-        /// and the method returns without waiting.
+        /// Blocks until the card is taken out of the reader; with no card in, it returns at once.
+        /// Context or status failures are logged and the method returns without waiting.
         /// </summary>
         public async Task RemoveCheckCard(string readerName) {
             // Cast of 0xFFFFFFFF, the infinite timeout, so each status wait below has no time
@@ -180,7 +181,7 @@ namespace FaceCooperation {
                 }
 
                 // カードがリーダにセットされていたらカード抜き取り待ち
-                if ((readerState[0].dwEventState & 16) == 16) {
+                if ((readerState[0].dwEventState & 32) == 32) {
                     // Copying the event state into the current state makes the next call wait for
                     // a change from what was just seen, instead of returning at once.
                     readerState[0].dwCurrentState = readerState[0].dwEventState;

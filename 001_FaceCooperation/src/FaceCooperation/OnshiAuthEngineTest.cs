@@ -164,16 +164,12 @@ namespace FaceCooperation {
     public override async Task<Tuple<OnshiError, string>> 
     PinAuthAsync(string readerName, string pin, CancellationToken token) {
 
-      // The count drops before the PIN is compared, so a correct PIN also uses up a try. From 3
-      // retries, one good entry leaves GetRemainingPinInputs reporting 2. The value is unsigned,
-      // so decrementing past zero wraps to uint.MaxValue.
-      testingState.pinRetries--;
-
       OnshiError response=testingState.pinResponseGood;
       // Ordinal string comparison against correctPin. A null pin never matches a non-null
-      // correctPin and gets pinResponseBad.
+      // correctPin and gets pinResponseBad. Only a wrong PIN uses up a try.
       if(pin!=testingState.correctPin) {
         response=testingState.pinResponseBad;
+        testingState.pinRetries--;
       }
 
       Communications.Log.diag("OnshiAuthEngine::PinAuthAsync -" + response.ToString());

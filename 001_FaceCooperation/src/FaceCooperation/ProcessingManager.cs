@@ -628,7 +628,7 @@ namespace FaceCooperation
                         }
 
                         signalDelayedError(err);
-                        return true;
+                        return false;
                     }
                     messaging_.sendMessage(Messaging_Enums.MessageType.ManualAuthError, BitConverter.GetBytes((UInt32)err));
                     return false;
@@ -1340,12 +1340,10 @@ namespace FaceCooperation
                 // terms.resx is written without a BOM. The new version number is written only
                 // after the terms text succeeds, so a failed write keeps the old version on
                 // record.
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(@".\Properties\terms.resx", false, noBom);
-                await sw.WriteAsync(get_terms);
-                sw.Close();
-                System.IO.StreamWriter sw2 = new System.IO.StreamWriter( Config.termsVerFile, false, Encoding.UTF8);
-                await sw2.WriteAsync(get_termsVer.ToString());
-                sw2.Close();
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(@".\Properties\terms.resx", false, noBom))
+                    await sw.WriteAsync(get_terms);
+                using (System.IO.StreamWriter sw2 = new System.IO.StreamWriter( Config.termsVerFile, false, Encoding.UTF8))
+                    await sw2.WriteAsync(get_termsVer.ToString());
             }
             catch
             {
