@@ -196,6 +196,36 @@ namespace FaceCooperation.Tests
 		}
 
 		[Fact]
+		public void BeginWithinTheRebootWindowOnlyRebootsTheTablet()
+		{
+			using (var reception = new Reception())
+			{
+				reception.startup_.reset(StartupMode.RebootTablet);
+				Assert.True(CommunicationsTests.waitConnected(() => reception.pc_.isConnected() && reception.tablet_.isConnected()));
+				reception.send(MessageType.TabletBeginStartup, BitConverter.GetBytes(11));
+				reception.expect(MessageType.TabletRebootRequested);
+				System.Threading.Thread.Sleep(500);
+				Assert.DoesNotContain(reception.fromPc_, m => m.Item1 == MessageType.StartupPcIsReady);
+				Assert.Equal(StartupState.Inactive, reception.startup_.state);
+			}
+		}
+
+		[Fact]
+		public void UpdateRunStartedWhenTheLastCompletesWaitsForTheTablet()
+		{
+			using (var reception = new Reception())
+			{
+				reception.updates_.start(() => reception.updates_.start(() => { }, false, PreferedEnding.Shutdown), false, PreferedEnding.Shutdown);
+				reception.send(MessageType.BeginUpdates);
+				reception.expect(MessageType.UpdateInfo);
+				CommunicationsTests.waitFor(() => reception.updates_.state == UpdateState.WaitingForBeginUpdates, 5000);
+				Assert.Equal(UpdateState.WaitingForBeginUpdates, reception.updates_.state);
+				reception.send(MessageType.BeginUpdates);
+				reception.expect(MessageType.UpdateInfo);
+			}
+		}
+
+		[Fact]
 		public void ClosingTellsTheTabletAndCompletesAfterTheUpdateCheck()
 		{
 			using (var reception = new Reception())

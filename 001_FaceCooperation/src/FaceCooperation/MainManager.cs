@@ -25,7 +25,7 @@ namespace FaceCooperation
 
         public OnshiAuthEngine onshiAuthEngine_;
         public ApiRequest apiRequest_;
-        static SystemTimer systemTimer_ = null;
+        SystemTimer systemTimer_ = null;
         public ConnectionStatusTimeout connectionStatusTimeout_;
         public InitRetryTimer initRetryTimer_;
         public TabletTracking tabletTracking_;
@@ -488,6 +488,9 @@ namespace FaceCooperation
                 if (!messaging_.isRunning())
                 {
                     messaging_.stop();
+                    connectionStatusTimeout_.stop();
+                    ocrEngine_.stop();
+                    await apiRequest_.Finalize();
                     return ErrorCode.PortOpenFailed;
                 }
 
@@ -503,6 +506,8 @@ namespace FaceCooperation
                     if (tabletPower.PowerON() != 0)
                     {
                         Log.error("(Initialize) tablet power Failed", "PC");
+                        messaging_.stop();
+                        connectionStatusTimeout_.stop();
                         await apiRequest_.Finalize();
                         return ErrorCode.TabletPowerFailed;
                     }
@@ -517,6 +522,11 @@ namespace FaceCooperation
             }
             catch (Exception ex)
             {
+                connectionStatusTimeout_.stop();
+                if (messaging_ != null)
+                    messaging_.stop();
+                messaging_ = null;
+                ocrEngine_.stop();
                 await apiRequest_.Finalize();
                 Log.error("(FaceCooperation) StartUp Exception: " + ex.Message, "PC");
                 Log.diag($"Pc StartUp Exception: {ex.Message}");
@@ -591,7 +601,8 @@ namespace FaceCooperation
             cleanupManager_.releaseResources();
             updateManager_.releaseResources();
 
-            messaging_.stop();
+            if (messaging_ != null)
+                messaging_.stop();
             messaging_ = null;
 
             await Task.Delay(20000);

@@ -194,6 +194,7 @@ namespace FaceCooperation
                 Log.diag("Startup - within restart window.. restarting tablet");
                 messaging_.sendMessage(MessageType.TabletRebootRequested);
                 completeStep(StartupState.WaitingForTabletBegin, false);
+                return;
             }
 
             tabletTracking_.state = TabletState.Startup;
@@ -503,8 +504,8 @@ namespace FaceCooperation
 
                         if (targetSerial != "")
                         {
-                            File.Copy(dataStatePath + targetSerial + @"\" + "authorization.json", config_.stateSendFilePath + @"\" + "authorization.json");
-                            File.Copy(dataStatePath + targetSerial + @"\" + "state.data", config_.stateSendFilePath + @"\" + "state.data");
+                            File.Copy(dataStatePath + targetSerial + @"\" + "authorization.json", config_.stateSendFilePath + @"\" + "authorization.json", true);
+                            File.Copy(dataStatePath + targetSerial + @"\" + "state.data", config_.stateSendFilePath + @"\" + "state.data", true);
                         }
 
                         // No auth file firmWare.bat
@@ -512,7 +513,7 @@ namespace FaceCooperation
                         {
                             config_.updataNecessary = true;
                             File.Create(config_.bathUpdateFilePath + "\\" + "Recovery").Close();
-                            File.Copy(@".\Data\Appx\batch\" + "app_update_reboot.bat", config_.bathUpdateFilePath + @"\" + "app_update_reboot.bat");
+                            File.Copy(@".\Data\Appx\batch\" + "app_update_reboot.bat", config_.bathUpdateFilePath + @"\" + "app_update_reboot.bat", true);
                         }
                     }
                 }

@@ -165,7 +165,9 @@ namespace FaceCooperation {
                 // ストロボON
                 // タブレット起動に2秒、ID読み取り装置の起動に2秒
                 // タブレットでタッチパネルの反応開始に1-2秒
-                E90_ET_PowerOn(1);
+                if (E90_ET_PowerOn(1) != FT_STATUS.FT_OK) {
+                    return PowerResult.Error;
+                }
                 // Holds the output on for 4 s so the tablet and the reader both finish starting,
                 // per the timings above.
                 System.Threading.Thread.Sleep(4000);
@@ -176,8 +178,7 @@ namespace FaceCooperation {
                 return PowerResult.Success;
 
             } catch {
-                // Any exception becomes Error. Non-OK FT_STATUS codes returned by E90_ET_PowerOn
-                // are not checked here.
+                // Any exception becomes Error, as does an adapter that fails to open for power on.
                 return PowerResult.Error;
             }
         }

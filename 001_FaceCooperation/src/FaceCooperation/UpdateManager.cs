@@ -434,10 +434,10 @@ namespace FaceCooperation {
         public void completeUpdates() {
 
             this.stop();
-            // stop runs before the callback, so the callback can start a new run. The final
-            // completeStep then moves the state to Inactive.
-            this.onComplete_();
+            // stop and the final completeStep, which moves the state to Inactive, run before the
+            // callback, so the callback can start a new run.
             this.completeStep(UpdateState.CompleteUpdates);
+            this.onComplete_();
         }
 
         /// <summary>
