@@ -173,6 +173,44 @@ namespace FaceCooperation.Tests
 			});
 		}
 
+		/// <summary>
+		/// Port names listed newest first, as the device folder lists them: the longer name comes
+		/// before the saved one.
+		/// </summary>
+		[Fact]
+		public void SettingsSelectTheSavedPortAndNotALongerOne()
+		{
+			string[] ports = { "/dev/ttyUSB7", "/dev/ttyUSB77" };
+			try
+			{
+				foreach (string port in ports)
+					File.WriteAllText(port, "");
+				onUiThread((ui, main) =>
+				{
+					Program.config_.portName = ports[0];
+					using (var form = new ReaderSetting())
+						Assert.Equal(ports[0], form.Controls.Find("serialPortCombo", true).Single().Text);
+				});
+			}
+			finally
+			{
+				foreach (string port in ports)
+					File.Delete(port);
+			}
+		}
+
+		/// <summary>
+		/// An earlier manager stopped late, as its finalizer stops it, leaves the current one's timer
+		/// running and the current one closes.
+		/// </summary>
+		[Fact]
+		public void EarlierManagerStoppedLateLeavesTheCurrentOneAlone()
+		{
+			var earlier = new MainManager(new Config { readerName = "MATSUMURA EXC-9000CR 0" }, new UiOrchestratorTest());
+			earlier.close();
+			onUiThread((ui, main) => earlier.stop());
+		}
+
 		static string title(Form form)
 		{
 			return form.Controls.Find("title", true).Single().Text;

@@ -657,18 +657,21 @@ namespace FaceCooperation
             this.smartPhoneRemovalTimeoutNumeric.Size = new System.Drawing.Size(100, 27);
             this.smartPhoneRemovalTimeoutNumeric.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
             this.smartPhoneRemovalTimeoutNumeric.TabIndex = 26;
-            // 
-            // emergencyRestartButton
-            //
-            this.emergencyRestartButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.emergencyRestartButton.Location = new System.Drawing.Point(65, 510);
-            this.emergencyRestartButton.Margin = new System.Windows.Forms.Padding(4);
-            this.emergencyRestartButton.Name = "emergencyRestartButton";
-            this.emergencyRestartButton.Size = new System.Drawing.Size(200, 60);
-            this.emergencyRestartButton.TabIndex = 1;
-            this.emergencyRestartButton.Text = "ログ保存 / 設定適用";
-            this.emergencyRestartButton.UseVisualStyleBackColor = true;
-            this.emergencyRestartButton.Click += new System.EventHandler(this.emergencyRestartButton_Click);
+            if (!this.enableEmergencyResetter_)
+            {
+                // 
+                // emergencyRestartButton
+                //
+                this.emergencyRestartButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+                this.emergencyRestartButton.Location = new System.Drawing.Point(65, 510);
+                this.emergencyRestartButton.Margin = new System.Windows.Forms.Padding(4);
+                this.emergencyRestartButton.Name = "emergencyRestartButton";
+                this.emergencyRestartButton.Size = new System.Drawing.Size(200, 60);
+                this.emergencyRestartButton.TabIndex = 1;
+                this.emergencyRestartButton.Text = "ログ保存 / 設定適用";
+                this.emergencyRestartButton.UseVisualStyleBackColor = true;
+                this.emergencyRestartButton.Click += new System.EventHandler(this.emergencyRestartButton_Click);
+            }
             // 
             // settingSave
             //
@@ -700,7 +703,10 @@ namespace FaceCooperation
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = System.Drawing.SystemColors.ActiveCaption;
             this.ClientSize = new System.Drawing.Size(782, 580);
-            this.Controls.Add(this.emergencyRestartButton);
+            if (!this.enableEmergencyResetter_)
+            {
+                this.Controls.Add(this.emergencyRestartButton);
+            }
             this.Controls.Add(this.settingCancel);
             this.Controls.Add(this.settingSave);
             this.Controls.Add(this.settingLayoutPanel);

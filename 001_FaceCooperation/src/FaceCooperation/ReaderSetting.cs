@@ -69,9 +69,9 @@ namespace FaceCooperation
             try
             {
                 this.serialPortCombo.Items.AddRange(ports);
-                // FindString matches by prefix and returns -1 when nothing matches. Setting
-                // SelectedIndex to -1 leaves the list with no selection.
-                int index = this.serialPortCombo.FindString(Program.config_.portName);
+                // FindStringExact matches the whole name and returns -1 when nothing matches.
+                // Setting SelectedIndex to -1 leaves the list with no selection.
+                int index = this.serialPortCombo.FindStringExact(Program.config_.portName);
                 this.serialPortCombo.SelectedIndex = index;
             }
             catch(Exception ee)
@@ -135,7 +135,7 @@ namespace FaceCooperation
             if (!OnSave())
             MessageBox.Show("設定の保存に失敗しました\nログ保存のみ行います。", "保存失敗", MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             Program.mainManager_.onUserForcedReset();
-            if (Program.mainManager_.tabletTracking_.state != TabletState.WaitingForCustomer || Program.mainManager_.tabletTracking_.state != TabletState.ProcessingCustomer)
+            if (Program.mainManager_.tabletTracking_.state != TabletState.WaitingForCustomer && Program.mainManager_.tabletTracking_.state != TabletState.ProcessingCustomer)
                 this.emergencyRestartButton.Enabled = false;
             else
                 this.emergencyRestartButton.Enabled = true;
