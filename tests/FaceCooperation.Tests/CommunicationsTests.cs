@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Communications;
 using Messaging_Enums;
@@ -251,6 +253,33 @@ namespace FaceCooperation.Tests
 				{
 					session.stop();
 				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// The program logs from the UI, the link and the reader's threads at once, into the day's file
+	/// in its folder.
+	/// </summary>
+	[Collection("reader")]
+	public class LogTests
+	{
+		[Fact]
+		public void LinesLoggedFromManyThreadsAtOnceAllArriveWhole()
+		{
+			using (new WorkFolder())
+			{
+				Log.openLog();
+				var threads = Enumerable.Range(0, 8).Select(t => new Thread(() =>
+				{
+					for (int line = 0; line < 300; ++line)
+						Log.info("thread " + t + " line " + line);
+				})).ToList();
+				threads.ForEach(thread => thread.Start());
+				threads.ForEach(thread => thread.Join());
+
+				string[] lines = File.ReadAllLines(Directory.GetFiles("logs").Single());
+				Assert.Equal(8 * 300, lines.Count(l => Regex.IsMatch(l, @"^\[[^\]]+\]\[INFO\]\[PC\]thread \d line \d+$")));
 			}
 		}
 	}

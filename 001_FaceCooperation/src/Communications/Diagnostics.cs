@@ -28,6 +28,8 @@ namespace Communications
 			formatProvider_ = formatProvider;
 		}
 
+		// Serilog calls Emit from every thread that logs, so one event is written at a time.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Emit(LogEvent logEvent)
 		{
 			// The name is rebuilt on every event, so the first event after midnight closes the old
