@@ -106,8 +106,10 @@ namespace FaceCooperation
         public static void ShowReaderSetting(string selectReaderName)
         {
             readerName = selectReaderName;
-            ReaderSetting settingForm = new ReaderSetting();
-            settingForm.ShowDialog();
+            // A dialog is not disposed by closing it, so it is disposed here, with the message
+            // boxes it owns, rather than left to the finalizer.
+            using (ReaderSetting settingForm = new ReaderSetting())
+                settingForm.ShowDialog();
         }
 
         private void settingSave_Click(object sender, EventArgs e)
