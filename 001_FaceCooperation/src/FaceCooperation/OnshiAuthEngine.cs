@@ -66,18 +66,17 @@ namespace FaceCooperation {
                             return readerName;
                         }
 
-                        // Also an auto-allocate request; each call replaces it with the length, so it
-                        // is set again for every reader, and each device id buffer is freed in the
-                        // inner finally before the next reader is tried.
-                        uint requiredLength = uint.MaxValue;
                         for (int i = 0; i != readerNames.Count; i++) {
                             // Readers matching this name are accepted only when their device
                             // instance id also contains the expected vendor/product id; a name
                             // match alone is not enough.
                             if (readerNames[i].Contains("Sony FeliCa Port/PaSoRi 3.0")) {
+                                // Also an auto-allocate request; each call replaces it with the
+                                // length, so every reader gets its own, and each device id buffer
+                                // is freed in the inner finally before the next reader is tried.
+                                uint requiredLength = uint.MaxValue;
                                 IntPtr pDeviceInstanceId = IntPtr.Zero;
                                 try {
-                                    requiredLength = uint.MaxValue;
                                     nReturn = SmartCardApi.SCardGetReaderDeviceInstanceId(
                                         hContext,
                                         readerNames[i],
