@@ -34,9 +34,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
 
             iErrCode = 0;
 
-            // The checked cast throws OverflowException if the returned value does not fit in an
-            // int, instead of letting it wrap.
-            ret = checked((int)pcsc.SCardEstablishContext());
+            ret = pcsc.SCardEstablishContext();
             if (ret != 0)
             {
                 string wstr;
@@ -45,7 +43,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 goto returnEnd;
             }
             
-            ret = checked((int)pcsc.SCardListReaders());
+            ret = pcsc.SCardListReaders();
             if (ret != 0)
             {
                 string wstr;
@@ -59,7 +57,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 wstr = "01 PC/SC リーダー名    : " + pcsc.mReader;
             }
 
-            ret = checked((int)pcsc.SCardConnect());
+            ret = pcsc.SCardConnect();
             if (ret != 0)
             {
                 string wstr;
@@ -73,7 +71,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 // Temporary recovery step. A disconnect and reconnect clears a bad reader state.
                 // The 200 ms pauses give the reader time between steps.
                 System.Threading.Thread.Sleep(200);
-                ret = checked((int)pcsc.SCardDisconnect());
+                ret = pcsc.SCardDisconnect();
                 // A failed disconnect only builds a message. The reconnect below still runs.
                 if (ret != 0)
                 {
@@ -82,7 +80,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 }
 
                 System.Threading.Thread.Sleep(200);
-                ret = checked((int)pcsc.SCardConnect());
+                ret = pcsc.SCardConnect();
                 if (ret != 0)
                 {
                     string wstr;
@@ -97,7 +95,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 // RF OFF
                 byte[] sbuf1 = { 0xFE, 0x11, 0xFE, 0xFE, 0x00 };
 
-                rResult = checked((int)pcsc.SCardTransmit4(sbuf1, ref rbuf));
+                rResult = pcsc.SCardTransmit4(sbuf1, ref rbuf);
                 // 0x9000 is the ISO 7816 status word for success. Any other value counts as a
                 // rejected command.
                 if (rResult == 0x9000)
@@ -119,7 +117,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 // RF ON
                 byte[] sbuf1 = { 0xFE, 0x10, 0xFE, 0xFE, 0x00 };
 
-                rResult = checked((int)pcsc.SCardTransmit4(sbuf1, ref rbuf));
+                rResult = pcsc.SCardTransmit4(sbuf1, ref rbuf);
                 if (rResult == 0x9000)
                 {
                     iErrCode = 0;
@@ -140,7 +138,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 // POLL OFF
                 byte[] sbuf1 = { 0xFE, 0x81, 0xFE, 0xFE, 0x01 ,0xFF };
 
-                rResult = checked((int)pcsc.SCardTransmit4(sbuf1, ref rbuf));
+                rResult = pcsc.SCardTransmit4(sbuf1, ref rbuf);
                 if (rResult == 0x9000)
                 {
                     iErrCode = 0;
@@ -161,7 +159,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
                 // POLL ON
                 byte[] sbuf1 = { 0xFE, 0x81, 0xFE, 0xFE, 0x01, 0x00 };
 
-                rResult = checked((int)pcsc.SCardTransmit4(sbuf1, ref rbuf));
+                rResult = pcsc.SCardTransmit4(sbuf1, ref rbuf);
                 if (rResult == 0x9000)
                 {
                     iErrCode = 0;
@@ -180,7 +178,7 @@ namespace PCSC_ABCM6_RfOff_Resetter
         // Every failure jumps here, so a disconnect is always attempted before returning. That
         // includes failures before any connect succeeded.
         returnEnd:
-            ret = checked((int)pcsc.SCardDisconnect());
+            ret = pcsc.SCardDisconnect();
             // A disconnect failure here does not change iErrCode.
             if (ret != 0)
             {

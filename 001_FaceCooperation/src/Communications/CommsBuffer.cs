@@ -78,7 +78,7 @@ namespace Communications
 			Log.diag("CommsBuffer::erase " + length.ToString() + "/" + size_.ToString());
 			if (length > size_)
 				length = size_;
-			size_ -= (uint)length;
+			size_ -= length;
 			int remaining = (int)length;
 			while (data_.Count > 0 && data_[0].Length <= remaining)
 			{
@@ -110,7 +110,7 @@ namespace Communications
 		/// </summary>
 		public byte[] pop(uint length)
 		{
-			if ((uint)size_ < length || length == 0)
+			if (size_ < length || length == 0)
 				return new byte[0];
 			size_ -= length;
 			// Exact match on the front array hands that array back without copying.

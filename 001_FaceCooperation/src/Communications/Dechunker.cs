@@ -98,7 +98,7 @@ namespace Communications
 				long capacity = (recievePayload_ == null) ? 0 : recievePayload_.Length;
 				// Grows by doubling but never past the announced total, e.g. 1000 then 2000 capped
 				// at 2500, so a completed payload has exactly the announced length.
-				capacity = Math.Max(needed, Math.Min((long)payloadTotal_, capacity * 2));
+				capacity = Math.Max(needed, Math.Min(payloadTotal_, capacity * 2));
 				Array.Resize(ref recievePayload_, (int)capacity);
 			}
 			Buffer.BlockCopy(message, MessageHeader.Length, recievePayload_, (int)recieveOffset_, (int)header.payloadSize_);

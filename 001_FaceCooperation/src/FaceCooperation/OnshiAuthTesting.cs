@@ -302,7 +302,7 @@ namespace FaceCooperation
                         byte[] payload;
                         if (length > 0)
                         {
-                            payload = ibuffer.pop((uint)length);
+                            payload = ibuffer.pop(length);
                         }
                         else
                         {

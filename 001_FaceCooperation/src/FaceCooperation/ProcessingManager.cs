@@ -196,7 +196,7 @@ namespace FaceCooperation
             byte[] nameLength = BitConverter.GetBytes((UInt32)nameBuffer.Length);
             var extraSize = 0;
             if(extra != null){
-                extraSize = (int) extra.Length;
+                extraSize = extra.Length;
             }
 
             // The header is 2 bytes on tablet version 2000 or later and 1 byte before that. For
@@ -1385,7 +1385,7 @@ namespace FaceCooperation
                 }
                 // The pairing succeeds only when both the reader name and the id match the
                 // configured pair; otherwise the result is error 1020.
-                err = (Messaging_Enums.ErrorCode)((match == false) ? (UInt32)Messaging_Enums.ErrorCode.ErrorCode1020: (UInt32)Messaging_Enums.ErrorCode.NoError);
+                err = (match == false) ? Messaging_Enums.ErrorCode.ErrorCode1020: Messaging_Enums.ErrorCode.NoError;
             }
 
             messaging_.sendMessage(Messaging_Enums.MessageType.SpReturn, BitConverter.GetBytes((UInt32)err));
@@ -1450,7 +1450,7 @@ namespace FaceCooperation
 
             if (err != Messaging_Enums.ErrorCode.NoError)
             {
-                Messaging_Enums.MessageType messageType = (Messaging_Enums.MessageType)((errFlag == AdditionalFlag.Failure) ? Messaging_Enums.MessageType.SpBioAuthInvalid: Messaging_Enums.MessageType.SpBioAuthError);
+                Messaging_Enums.MessageType messageType = (errFlag == AdditionalFlag.Failure) ? Messaging_Enums.MessageType.SpBioAuthInvalid: Messaging_Enums.MessageType.SpBioAuthError;
                 messaging_.sendMessage(messageType, BitConverter.GetBytes((UInt32)err));
                 state_.spEjectComplete.TrySetResult(true);
                 return;
@@ -1568,7 +1568,7 @@ namespace FaceCooperation
 
             if (err != Messaging_Enums.ErrorCode.NoError)
             {
-                Messaging_Enums.MessageType messageType = (Messaging_Enums.MessageType)((errFlag == AdditionalFlag.Failure) ? Messaging_Enums.MessageType.SpPinAuthInvalid: Messaging_Enums.MessageType.SpPinAuthError);
+                Messaging_Enums.MessageType messageType = (errFlag == AdditionalFlag.Failure) ? Messaging_Enums.MessageType.SpPinAuthInvalid: Messaging_Enums.MessageType.SpPinAuthError;
                 messaging_.sendMessage(messageType, BitConverter.GetBytes((UInt32)err));
                 state_.spEjectComplete.TrySetResult(true);
                 return;

@@ -283,7 +283,7 @@ namespace FaceCooperation
 
             // PCS1..PCS3 are held high so chips #1 to #3 stay deselected. PCS0 is left low, which
             // selects chip #0 for the whole frame.
-            dout = (byte)(PCS1 | PCS2 | PCS3);
+            dout = PCS1 | PCS2 | PCS3;
             //PCLK脚上的低电平Dout Din
 
             lngLen = (OutData.Length * 16 + 2) + 1;
@@ -314,7 +314,7 @@ namespace FaceCooperation
                         rst = dout;
                     }
 
-                    dSender[2 + i1 * 16 + (7 - ix) * 2] = (byte)(rst);
+                    dSender[2 + i1 * 16 + (7 - ix) * 2] = rst;
                     //'把PCLK=0,DO=?作为设为输出方式的参数
                     dSender[2 + i1 * 16 + (7 - ix) * 2 + 1] = (byte)(rst | PCLK);
                     //'时钟置高，使MCP23S17把写入的数据送并 PCLK=1
@@ -364,7 +364,7 @@ namespace FaceCooperation
 
                 // Index 1 opens the second adapter enumerated by the driver, not the first.
                 // lngHandle is shared static state, so calls must not overlap.
-                FS = FT_Open((short)1, ref lngHandle);
+                FS = FT_Open(1, ref lngHandle);
                 if (FS == FT_STATUS.FT_OK)
                 {
                     break;

@@ -199,7 +199,7 @@ namespace FaceCooperation
         {
             Form loadForm = new LoadDialog();
             //オープンに必要
-            this.Invoke((Delegate)new dlgt(loadForm.Show));
+            this.Invoke(new dlgt(loadForm.Show));
             // Refresh paints the dialog right away, so it is visible before work that blocks the
             // message loop.
             loadForm.Refresh();
@@ -212,7 +212,7 @@ namespace FaceCooperation
         /// </summary>
         private void closeLoadDialog(ref Form frm)
         {
-            this.Invoke((Delegate)new dlgt(frm.Close));
+            this.Invoke(new dlgt(frm.Close));
             // Passing the form by ref lets this clear the caller's reference.
             frm = null; 
         }

@@ -274,7 +274,7 @@ namespace FaceCooperation {
 
             // 0x01|0x02|0xF0 = 0xF3 sets outputs for the clock, data-out and the four chip-select
             // pins; bit 0x04 (P_DI) stays an input.
-            int mask = (int)(PCLK | P_DO | 0xF0);
+            int mask = PCLK | P_DO | 0xF0;
             FT_SetBitMode(lngHandle, Convert.ToByte(mask), FT_BITMODE_SYNC_BITBANG);
             // Purging both buffers keeps stale bytes out of the synchronous read-back.
             FT_Purge(lngHandle, FT_PURGE_RX | FT_PURGE_TX);

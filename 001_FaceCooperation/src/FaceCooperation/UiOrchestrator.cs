@@ -86,7 +86,7 @@ namespace FaceCooperation {
 
         public override void displayLoading() {
             // The dialog is shown through the UI thread's scheduler, whichever thread calls.
-            Task.Factory.StartNew((Action)(() => {
+            Task.Factory.StartNew(() => {
                 // Only one dialog at a time: any dialog still open is closed before a new one is
                 // shown.
                 if (loadingForm_ != null) {
@@ -97,11 +97,11 @@ namespace FaceCooperation {
                 this.loadingForm_.Show();
                 this.loadingForm_.TopMost = true;
                 this.loadingForm_.Refresh();
-            }), CancellationToken.None, TaskCreationOptions.None, this.uiTaskScheduler_);
+            }, CancellationToken.None, TaskCreationOptions.None, this.uiTaskScheduler_);
         }
 
         public override void closeLoading() {
-            Task.Factory.StartNew((Action)(() => {
+            Task.Factory.StartNew(() => {
                 // Closing when nothing is shown does nothing.
                 if (loadingForm_ == null) {
                     return;
@@ -110,7 +110,7 @@ namespace FaceCooperation {
                 loadingForm_.Close();
                 loadingForm_ = null;
 
-            }), CancellationToken.None, TaskCreationOptions.None, this.uiTaskScheduler_);
+            }, CancellationToken.None, TaskCreationOptions.None, this.uiTaskScheduler_);
         }
     }
 
