@@ -53,8 +53,8 @@ namespace Communications
 				header_ = null;
 				// On a bad header checksum only the magic is discarded; the other 17 bytes go back
 				// so a real header inside them can still be found.
-				byte[] buffer_remaining = new byte[17]; //20 - magic(3)
-				Buffer.BlockCopy(buffer_header, 3, buffer_remaining, 0, 17);
+				byte[] buffer_remaining = new byte[PacketHeader.Length - header_magic.Length];
+				Buffer.BlockCopy(buffer_header, header_magic.Length, buffer_remaining, 0, buffer_remaining.Length);
 				buffer_.push_front(buffer_remaining);
 			}
 			return false;

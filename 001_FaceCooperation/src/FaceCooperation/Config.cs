@@ -478,16 +478,16 @@ namespace FaceCooperation
             if (displayConfig == null) {
                 return;
             }
-            displayDiseasesConsent = GetValueOrDefault(displayConfig, "diseasesdispflg", false);
-            displayMedicalRecordsConsent = GetValueOrDefault(displayConfig, "healthdispflg", false);
-            displayPharmaceuticalConsent = GetValueOrDefault(displayConfig, "pharmdispflg", false);
-            displayDiagnosisConsent = GetValueOrDefault(displayConfig, "diagnosisdispflg", false);
-            displaySurgeryConsent = GetValueOrDefault(displayConfig, "operationdispflg", false);
-            displayPrescriptionIssuing = GetValueOrDefault(displayConfig, "issuanceformdispflg", false);
-            displayPrescriptionProcessing = GetValueOrDefault(displayConfig, "receptiondispflg", false);
-            displayCISUsageFlg = GetValueOrDefault(displayConfig, "cisusageflg", false);
-            displaySPUsageFlg = GetValueOrDefault(displayConfig, "spusageflg", false);
-            displayPasscodeSetFlg = GetValueOrDefault(displayConfig, "passcodesetflg", false);
+            displayDiseasesConsent = GetValueOrDefault(displayConfig, OnshiConfigKeys.DiseasesDisplayFlg, false);
+            displayMedicalRecordsConsent = GetValueOrDefault(displayConfig, OnshiConfigKeys.HealthDisplayFlg, false);
+            displayPharmaceuticalConsent = GetValueOrDefault(displayConfig, OnshiConfigKeys.PharmDisplayFlg, false);
+            displayDiagnosisConsent = GetValueOrDefault(displayConfig, OnshiConfigKeys.DiagnosisDisplayFlg, false);
+            displaySurgeryConsent = GetValueOrDefault(displayConfig, OnshiConfigKeys.SurgeryDisplayFlg, false);
+            displayPrescriptionIssuing = GetValueOrDefault(displayConfig, OnshiConfigKeys.PrescriptionPublishDisplayFlag, false);
+            displayPrescriptionProcessing = GetValueOrDefault(displayConfig, OnshiConfigKeys.PrescriptionHandlingDisplayFlag, false);
+            displayCISUsageFlg = GetValueOrDefault(displayConfig, OnshiConfigKeys.CISUsageFlg, false);
+            displaySPUsageFlg = GetValueOrDefault(displayConfig, OnshiConfigKeys.SPUsageFlg, false);
+            displayPasscodeSetFlg = GetValueOrDefault(displayConfig, OnshiConfigKeys.PasscodeSetFlg, false);
 
             // Both can't show at once; processing wins and issuing is hidden.
             if (displayPrescriptionIssuing && displayPrescriptionProcessing) {

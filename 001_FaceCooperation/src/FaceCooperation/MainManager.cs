@@ -101,7 +101,7 @@ namespace FaceCooperation
         {
             // A slash in the reader name would otherwise be taken as a subfolder, so it is
             // replaced with a space.
-            config_.tabletLogPath = "." + @"\logs\" + config_.readerName.Replace(@"/", " ");
+            config_.tabletLogPath = Config.LogPath + @"\" + config_.readerName.Replace(@"/", " ");
             if (!Directory.Exists(config_.tabletLogPath))
             {
                 Directory.CreateDirectory(config_.tabletLogPath);
@@ -127,9 +127,8 @@ namespace FaceCooperation
         {
             try
             {
-                uint KEEP_DAY = 15;
                 System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(logPath);
-                DateTime border = DateTime.Today.AddDays(-KEEP_DAY);
+                DateTime border = DateTime.Today.AddDays(-Config.MaxLogDate);
 
                 foreach (System.IO.FileInfo finfo in di.GetFiles())
                 {
@@ -326,7 +325,7 @@ namespace FaceCooperation
             {
                 // This is the only version below the target that is accepted. It is logged as a
                 // stub.
-                if (onshiVer == 3009007u)
+                if (onshiVer == Config.stubVer)
                 {
                     Log.info("(GetVersionInfo) OQSFaceApp is a stub version", "PC");
                 }
@@ -354,7 +353,7 @@ namespace FaceCooperation
             config_.facialRecogMaskAccuracy = float.NaN;
             {
                 string filePath = "";
-                (errorCode, filePath) = await apiRequest_.GetAccuracyFile("ATL");
+                (errorCode, filePath) = await apiRequest_.GetAccuracyFile(Config.vendorId_);
                 if (errorCode != ErrorCode.NoError)
                 {
                     return (errorCode, finalizer);
@@ -446,7 +445,7 @@ namespace FaceCooperation
             cleanupManager_.stop();
 
             // Old logs are pruned on each open, both the PC logs and this reader's tablet logs.
-            DeleteLogFile(".\\logs");
+            DeleteLogFile(Config.LogPath);
             DeleteLogFile(config_.tabletLogPath);
 
             try

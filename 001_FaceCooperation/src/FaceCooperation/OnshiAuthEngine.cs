@@ -22,7 +22,7 @@ namespace FaceCooperation {
                 IntPtr hContext = IntPtr.Zero, pcszReaders = IntPtr.Zero;
                 try {
                     uint nReturn = SmartCardApi.SCardEstablishContext(
-                        0u,
+                        SmartCardApi.SCARD_SCOPE_USER,
                         IntPtr.Zero,
                         IntPtr.Zero,
                         out hContext);
@@ -32,8 +32,8 @@ namespace FaceCooperation {
                             string.Format("(SCardEstablishContext) ErrorCode: 0x{0:x8}", nReturn), ComLib.AUTHKIND.PC);
                         throw new System.ApplicationException("Smartcard not available");
                     }
-                    uint dwReaderNum = uint.MaxValue;
-                    // dwReaderNum set to uint.MaxValue is the auto-allocate request: the API
+                    uint dwReaderNum = SmartCardApi.SCARD_AUTOALLOCATE;
+                    // dwReaderNum set to SCARD_AUTOALLOCATE is the auto-allocate request: the API
                     // allocates the multi-string buffer itself, and it must be returned with
                     // SCardFreeMemory in the finally block below.
                     nReturn = SmartCardApi.SCardListReaders(hContext, null, out pcszReaders, ref dwReaderNum);
@@ -70,11 +70,11 @@ namespace FaceCooperation {
                             // Readers matching this name are accepted only when their device
                             // instance id also contains the expected vendor/product id; a name
                             // match alone is not enough.
-                            if (readerNames[i].Contains("Sony FeliCa Port/PaSoRi 3.0")) {
+                            if (readerNames[i].Contains(Config.sonyDevice)) {
                                 // Also an auto-allocate request; each call replaces it with the
                                 // length, so every reader gets its own, and each device id buffer
                                 // is freed in the inner finally before the next reader is tried.
-                                uint requiredLength = uint.MaxValue;
+                                uint requiredLength = SmartCardApi.SCARD_AUTOALLOCATE;
                                 IntPtr pDeviceInstanceId = IntPtr.Zero;
                                 try {
                                     nReturn = SmartCardApi.SCardGetReaderDeviceInstanceId(
@@ -154,7 +154,7 @@ namespace FaceCooperation {
             IntPtr hContext = IntPtr.Zero;
             try {
                 uint nReturn = SmartCardApi.SCardEstablishContext(
-                    0u,
+                    SmartCardApi.SCARD_SCOPE_USER,
                     IntPtr.Zero,
                     IntPtr.Zero,
                     out hContext);

@@ -3,7 +3,7 @@ using System.Management;
 namespace FaceCooperation
 {
     /// <summary>
-    /// Key names of the display flags; loadDisplaySettings reads the same strings.
+    /// Key names of the display flags that loadDisplaySettings reads.
     /// </summary>
     public class OnshiConfigKeys
     {

@@ -1290,7 +1290,7 @@ namespace FaceCooperation
         public async Task onTermsComfirm()
         {
             // Confirm that data update results are OK, if not, allow to proceed with usage
-            var (err, get_termsVerStr) = await apiRequest_.GetAccuracyFile("ATL_MNP_INFO");
+            var (err, get_termsVerStr) = await apiRequest_.GetAccuracyFile(Config.MNP_Info_ID);
             if( err != Messaging_Enums.ErrorCode.NoError )
             {
                 //LOG
@@ -1325,7 +1325,7 @@ namespace FaceCooperation
             Communications.Log.info("(GetAccuracyFile) Terms update needs", category: "PC");
 
             // Replace licence terms with updated information
-            var (terms_err, get_terms) = await apiRequest_.GetAccuracyFile("ATL_MNP_MSG");
+            var (terms_err, get_terms) = await apiRequest_.GetAccuracyFile(Config.MNP_Msg_ID);
             if( terms_err != Messaging_Enums.ErrorCode.NoError )
             {
                 //LOG
@@ -1340,7 +1340,7 @@ namespace FaceCooperation
                 // terms.resx is written without a BOM. The new version number is written only
                 // after the terms text succeeds, so a failed write keeps the old version on
                 // record.
-                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(@".\Properties\terms.resx", false, noBom))
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(Config.termsResourcePath, false, noBom))
                     await sw.WriteAsync(get_terms);
                 using (System.IO.StreamWriter sw2 = new System.IO.StreamWriter( Config.termsVerFile, false, Encoding.UTF8))
                     await sw2.WriteAsync(get_termsVer.ToString());
@@ -1356,7 +1356,7 @@ namespace FaceCooperation
             config_.current_termsVer = get_termsVer;
 	        // The terms file is read back and sent as raw bytes, so the tablet receives exactly
 	        // what was stored on disk.
-	        System.IO.FileStream use_fs = new System.IO.FileStream(@".\Properties\terms.resx", System.IO.FileMode.Open, System.IO.FileAccess.Read);
+	        System.IO.FileStream use_fs = new System.IO.FileStream(Config.termsResourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 	        byte[] use_bytes = new byte[use_fs.Length];
 	        use_fs.Read( use_bytes, 0, use_bytes.Length );
 	        use_fs.Close();

@@ -10,7 +10,7 @@ namespace FaceCooperation
         /// 0xFFFFFFFF asks winscard to allocate the result buffer, which must then be freed with
         /// SCardFreeMemory.
         /// </summary>
-        public const uint SCARD_AUTOALLOCATE = 4294967295u;
+        public const uint SCARD_AUTOALLOCATE = 0xFFFFFFFF;
         public const uint SCARD_SCOPE_USER = 0; //  Scope is user space
 
         /// <summary>

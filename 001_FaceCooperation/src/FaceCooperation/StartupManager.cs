@@ -708,7 +708,7 @@ namespace FaceCooperation
             }
             Log.info(LogMessage.Default.OM016);
             // The message file is sent byte for byte, without parsing.
-            var file = new System.IO.FileStream(@".\Properties\message.resx", System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            var file = new System.IO.FileStream(Config.translationResourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             Byte[] buffer = new byte[file.Length];
             file.Read(buffer, 0, buffer.Length);
             file.Close();
@@ -727,7 +727,7 @@ namespace FaceCooperation
             Log.info(LogMessage.Default.OM073);
             try
             {
-                var file = new System.IO.FileStream(@".\Properties\terms.resx", System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                var file = new System.IO.FileStream(Config.termsResourcePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 Byte[] buffer = new byte[file.Length];
                 file.Read(buffer, 0, buffer.Length);
                 file.Close();

@@ -274,7 +274,7 @@ namespace FaceCooperation {
 
             // 0x01|0x02|0xF0 = 0xF3 sets outputs for the clock, data-out and the four chip-select
             // pins; bit 0x04 (P_DI) stays an input.
-            int mask = PCLK | P_DO | 0xF0;
+            int mask = PCLK | P_DO | PCS0 | PCS1 | PCS2 | PCS3;
             FT_SetBitMode(lngHandle, Convert.ToByte(mask), FT_BITMODE_SYNC_BITBANG);
             // Purging both buffers keeps stale bytes out of the synchronous read-back.
             FT_Purge(lngHandle, FT_PURGE_RX | FT_PURGE_TX);
@@ -289,8 +289,8 @@ namespace FaceCooperation {
         /// <returns>0:正常 / 1:送信データ長不正 / 2:送受信データ長不一致</returns>
         private int E90_Out_Data_MCP23S17(byte[] OutData, ref byte[] inData) {
 
-            int tmp_pcl = 240;// 0xF0;
-            int tmp_dev = 0xE0;
+            int tmp_pcl = PCS0 | PCS1 | PCS2 | PCS3;
+            int tmp_dev = PCS1 | PCS2 | PCS3;
 
             // Accepts 1 to 16 bytes, and the input buffer must be the same length. The return
             // codes here are not checked by the caller.
