@@ -465,13 +465,10 @@ namespace FaceCooperation
                 return defaultValue;
             }
             bool value;
-            bool result;
             if (!dictionary.TryGetValue(key, out value)) {
-                result = defaultValue;
-            } else {
-                result = value;
+                return defaultValue;
             }
-            return result;
+            return value;
         }
 
         public void loadDisplaySettings(Dictionary<string, bool> displayConfig) {

@@ -62,8 +62,6 @@ namespace FaceCooperation
         /// and OCRPinReadFailed returned.
         /// </summary>
         public async Task<(Messaging_Enums.ErrorCode, byte[] ocrPin)> getPortraitPin() {
-            byte[] portraitPin;
-
             try {
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
 
@@ -81,12 +79,9 @@ namespace FaceCooperation
                     if (recieveLn < pinCodeLength) {
                         throw new IOException("PIN cut short: " + recieveLn + " bytes");
                     }
-                    var recieveMsg = Encoding.ASCII.GetString(recieveBuffer, 0, recieveBuffer.Length);
-                    portraitPin = recieveBuffer;
-
                     return (
                         Messaging_Enums.ErrorCode.NoError,
-                        portraitPin
+                        recieveBuffer
                     );
                 }
             } catch (Exception e) {

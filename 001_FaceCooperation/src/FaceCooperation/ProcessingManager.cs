@@ -407,7 +407,6 @@ namespace FaceCooperation
                     Communications.Log.diag("LoadOcrPins pin bad" + str );
                     // Log and Callback to GUI
                     //LOG
-                    int count = str.Count( (c)=>{ return c=='x'; } );
                     Communications.Log.info("(OCR) OcrPins: " + res + " / Remaining Times: " + i, category: "PC");
                     // A partly unreadable PIN is retried while attempts remain. On the last
                     // attempt, a PIN with fewer than 6 'x' characters is passed on so the caller
@@ -876,7 +875,7 @@ namespace FaceCooperation
                 return;
             }
 
-            var ignoreReturn = loadOcrPins(ocrPinRetryLimit_);
+            _ = loadOcrPins(ocrPinRetryLimit_);
         }
 
         public void PinOnlyAuth()

@@ -451,7 +451,7 @@ namespace FaceCooperation
                 DateTime dt = DateTime.Now;
                 // One file per log name per day, for example TabletLog_20240131.txt. Later logs on
                 // the same day are appended.
-                string filedate = dt.ToString(string.Format("{0:yyyyMMdd}", dt)) + ".txt";
+                string filedate = dt.ToString("yyyyMMdd") + ".txt";
                 StreamWriter writer = new StreamWriter(config_.tabletLogPath + "\\" + logName + "_" + filedate, true, Encoding.UTF8);
                 logStr = Encoding.UTF8.GetString(logData);
                 writer.WriteLine(logStr);

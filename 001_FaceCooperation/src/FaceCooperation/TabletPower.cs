@@ -315,7 +315,7 @@ namespace FaceCooperation {
             // Before clocking starts, the chip selects go from all high (idle) to the device's
             // chip select asserted.
             OutWK[0] = (byte)(tmp_dev | tmp_pcl | PCLK); //CS on(MCU19)
-            OutWK[1] = (byte)(Convert.ToByte(tmp_dev) | PCLK); //CS on(MCU19)
+            OutWK[1] = (byte)(tmp_dev | PCLK); //CS on(MCU19)
 
 
             //set header
@@ -327,9 +327,9 @@ namespace FaceCooperation {
                     //data set
                     byte wktxt;
                     if ((OutData[i] & Convert.ToByte(Math.Pow(2, b))) != 0) {
-                        wktxt = (byte)(Convert.ToByte(tmp_dev) | P_DO);//do = 1
+                        wktxt = (byte)(tmp_dev | P_DO);//do = 1
                     } else {
-                        wktxt = Convert.ToByte(tmp_dev); ;//do = 0
+                        wktxt = Convert.ToByte(tmp_dev);//do = 0
                     }
                     OutWK[2 + i * 16 + (7 - b) * 2] = wktxt; //PCL down
                     OutWK[3 + i * 16 + (7 - b) * 2] = (byte)(wktxt | PCLK); //PCL up
@@ -339,7 +339,7 @@ namespace FaceCooperation {
             }
 
             // The final byte raises all chip selects again, which ends the transaction.
-            OutWK[OutData.Length * 16 + 2] = (byte)(Convert.ToByte(tmp_dev) | tmp_pcl | PCLK); //CS off
+            OutWK[OutData.Length * 16 + 2] = (byte)(tmp_dev | tmp_pcl | PCLK); //CS off
 
             FT_Write(lngHandle, ref OutWK[0], OutWK.Length, ref intwk);
             // In sync bit-bang mode, each written byte returns one sampled byte, so InWK lines up
@@ -350,7 +350,7 @@ namespace FaceCooperation {
                 for (b = 7; b >= 0; b += -1) {
                     // Samples the input pin at the clock-high byte of each bit (offset +3),
                     // rebuilding bytes MSB first.
-                    if ((InWK[i * 16 + (7 - b) * 2 + 3] & Convert.ToByte(P_DI)) != 0) {
+                    if ((InWK[i * 16 + (7 - b) * 2 + 3] & P_DI) != 0) {
                         intwk = intwk | (int)Math.Pow(2, b);
                     }
                 }
