@@ -21,16 +21,15 @@ namespace Communications
 
 			byte[] bType = BitConverter.GetBytes((uint)type);
 			byte[] bSize = BitConverter.GetBytes((uint)payloadLength);
-			// This third field carries payloadLeft, the bytes still to follow in later chunks.
-			byte[] bCheck = BitConverter.GetBytes(payloadLeft);
+			byte[] bLeft = BitConverter.GetBytes(payloadLeft);
 
 			int offset = 0;
 			Buffer.BlockCopy(bType, 0, buffer, offset, bType.Length);
 			offset += bType.Length;
 			Buffer.BlockCopy(bSize, 0, buffer, offset, bSize.Length);
 			offset += bSize.Length;
-			Buffer.BlockCopy(bCheck, 0, buffer, offset, bCheck.Length);
-			offset += bCheck.Length;
+			Buffer.BlockCopy(bLeft, 0, buffer, offset, bLeft.Length);
+			offset += bLeft.Length;
 
 			return buffer;
 

@@ -419,17 +419,17 @@ namespace FaceCooperation
             apiLock.Release();
             if (retCode == OnshiError.E_SUCCESS)
             {
-                string tmp;
+                string emptiness;
                 if (string.IsNullOrEmpty(resultOut))
                 {
-                    tmp = "Empty";
+                    emptiness = "Empty";
                 }
                 else
                 {
-                    tmp = "Not Empty";
+                    emptiness = "Not Empty";
                 }
 
-                Communications.Log.info(LogMessage.Default.OM076.Replace("{1}", Log.hexStr<OnshiError>(retCode)).Replace("{2}", tmp), "PC");
+                Communications.Log.info(LogMessage.Default.OM076.Replace("{1}", Log.hexStr<OnshiError>(retCode)).Replace("{2}", emptiness), "PC");
                 return new ValueTuple<ErrorCode, string>(ErrorCode.NoError, resultOut);
             }
 
@@ -1649,10 +1649,10 @@ namespace FaceCooperation
         public ValueTuple<ErrorCode, string, string> DetectCardSet()
         {
             OnshiError retCode;
-            string brnamecard, brmacaddresscard;
+            string brmacaddresscard, brnamecard;
             try
             {
-                retCode = onshiAuthEngine_.DetectCardSet(out brnamecard, out brmacaddresscard);
+                retCode = onshiAuthEngine_.DetectCardSet(out brmacaddresscard, out brnamecard);
             }
             catch
             {
@@ -1665,8 +1665,8 @@ namespace FaceCooperation
                 Log.error(LogMessage.Default.OM100.Replace("{1}", Log.hexStr<OnshiError>(retCode)), "PC");
                 return new ValueTuple<ErrorCode, string, string>(ErrorCode.ErrorCode1901, null, null);
             }
-            Log.error(LogMessage.Default.OM099.Replace("{1}", Log.hexStr<OnshiError>(retCode)).Replace("{2}", brnamecard).Replace("{3}", brmacaddresscard), "PC");
-            return new ValueTuple<ErrorCode, string, string>(ErrorCode.NoError, brnamecard, brmacaddresscard);
+            Log.error(LogMessage.Default.OM099.Replace("{1}", Log.hexStr<OnshiError>(retCode)).Replace("{2}", brmacaddresscard).Replace("{3}", brnamecard), "PC");
+            return new ValueTuple<ErrorCode, string, string>(ErrorCode.NoError, brmacaddresscard, brnamecard);
         }
 
         /// <summary>

@@ -275,21 +275,21 @@ namespace FaceCooperation {
                 return resultDict;
             // JSONからオブジェクトを作る //
             // Dictionaryで保持させる //
-            dynamic testVal = JsonConvert.DeserializeObject(rawJson);
+            dynamic jsonObject = JsonConvert.DeserializeObject(rawJson);
 
             // Iterating the dynamic result assumes a JSON object; each item exposes Name and
             // Value.
-            foreach (dynamic chara in testVal) {
+            foreach (dynamic property in jsonObject) {
                 string name = 
-                    (chara.Name.ToString()).ToLower();
+                    (property.Name.ToString()).ToLower();
                 // 実際には参照を外して値を確認していく
-                string temp = 
-                    chara.Value.ToString().ToLower();
-                if (temp == "true" || temp == "1") {
+                string value = 
+                    property.Value.ToString().ToLower();
+                if (value == "true" || value == "1") {
                     // Add throws on a repeated key, and keys that differ only in case collide
                     // after lowering.
                     resultDict.Add(name, true);
-                } else if (temp == "false" || temp == "0") {
+                } else if (value == "false" || value == "0") {
                     resultDict.Add(name, false);
                 }
             }

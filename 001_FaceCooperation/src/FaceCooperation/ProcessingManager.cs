@@ -154,12 +154,12 @@ namespace FaceCooperation
         /// </summary>
         public async Task<(byte[],string)> getNameAndSpecificDiseasesFlagBuffer(bool expireIn3monthsFlag, byte[] extra = null)
         {
-            var any = apiRequest_.GetInsuredPersonName(state_.insuranceId);
+            var nameTask = apiRequest_.GetInsuredPersonName(state_.insuranceId);
             Task<(Messaging_Enums.ErrorCode c, bool r)> qualifcationTask = apiRequest_.HasDiseaseQualification(state_.insuranceId);
             // The name and disease lookups are started together and then awaited; their error
             // codes are discarded. A failed lookup therefore still produces a packet, using
             // whatever values the request returned.
-            var (_, name) = await any;
+            var (_, name) = await nameTask;
             var (_, has_diease_qualification) = await qualifcationTask;
             int flags = has_diease_qualification ? 0x01 : 0x00;
             flags += expireIn3monthsFlag ? 0x02 : 0x00;

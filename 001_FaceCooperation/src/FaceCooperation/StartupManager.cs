@@ -381,27 +381,27 @@ namespace FaceCooperation
             Byte[] smartPhoneRemoveConfig = BitConverter.GetBytes(
                     config_.smartPhoneRemovalTimeout);
 
-            Byte[] smartPhoneCompleteConfig = BitConverter.GetBytes(
+            Byte[] smartPhoneTimeoutConfig = BitConverter.GetBytes(
                     config_.smartPhoneTimeout);
 
             Byte[] staffTimeoutConfig = BitConverter.GetBytes(
                     config_.staffPinTimeOut);
 
-            Byte[] smartPhoneTimeoutConfig = BitConverter.GetBytes(
+            Byte[] smartPhoneCompleteConfig = BitConverter.GetBytes(
                     config_.smartPhoneCompleteTimeout);
 
             // The total length is the sum of the five byte arrays, in the order flags, removal,
             // phone, staff PIN, complete timeout.
             Byte[] SpSetting = new byte[staffConfigBool.Length +
                                         smartPhoneRemoveConfig.Length +
-                                        smartPhoneCompleteConfig.Length +
+                                        smartPhoneTimeoutConfig.Length +
                                         staffTimeoutConfig.Length +
-                                        smartPhoneTimeoutConfig.Length];
+                                        smartPhoneCompleteConfig.Length];
             Buffer.BlockCopy(staffConfigBool,               0, SpSetting, 0, staffConfigBool.Length);
             Buffer.BlockCopy(smartPhoneRemoveConfig,        0, SpSetting, staffConfigBool.Length, smartPhoneRemoveConfig.Length);
-            Buffer.BlockCopy(smartPhoneCompleteConfig,      0, SpSetting, staffConfigBool.Length + smartPhoneRemoveConfig.Length, smartPhoneCompleteConfig.Length);
-            Buffer.BlockCopy(staffTimeoutConfig,            0, SpSetting, staffConfigBool.Length + smartPhoneRemoveConfig.Length + smartPhoneCompleteConfig.Length, staffTimeoutConfig.Length);
-            Buffer.BlockCopy(smartPhoneTimeoutConfig,       0, SpSetting, staffConfigBool.Length + smartPhoneRemoveConfig.Length + smartPhoneCompleteConfig.Length + smartPhoneTimeoutConfig.Length, staffTimeoutConfig.Length);
+            Buffer.BlockCopy(smartPhoneTimeoutConfig,       0, SpSetting, staffConfigBool.Length + smartPhoneRemoveConfig.Length, smartPhoneTimeoutConfig.Length);
+            Buffer.BlockCopy(staffTimeoutConfig,            0, SpSetting, staffConfigBool.Length + smartPhoneRemoveConfig.Length + smartPhoneTimeoutConfig.Length, staffTimeoutConfig.Length);
+            Buffer.BlockCopy(smartPhoneCompleteConfig,      0, SpSetting, staffConfigBool.Length + smartPhoneRemoveConfig.Length + smartPhoneTimeoutConfig.Length + staffTimeoutConfig.Length, smartPhoneCompleteConfig.Length);
             messaging_.sendMessage(MessageType.StartupSendSpSetting, SpSetting);
 
             completeStep(StartupState.SendSpSetting);
@@ -692,8 +692,8 @@ namespace FaceCooperation
 
 
             // The mode goes to the tablet as a 4-byte unsigned value.
-            Byte[] modeTimeData = BitConverter.GetBytes((uint)responseData_mode);
-            messaging_.sendMessage(MessageType.SetMode, modeTimeData);
+            Byte[] modeData = BitConverter.GetBytes((uint)responseData_mode);
+            messaging_.sendMessage(MessageType.SetMode, modeData);
 
             completeStep(StartupState.SendTabletMode);
         }

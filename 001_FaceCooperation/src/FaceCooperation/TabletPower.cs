@@ -289,8 +289,8 @@ namespace FaceCooperation {
         /// <returns>0:正常 / 1:送信データ長不正 / 2:送受信データ長不一致</returns>
         private int E90_Out_Data_MCP23S17(byte[] OutData, ref byte[] inData) {
 
-            int tmp_pcl = PCS0 | PCS1 | PCS2 | PCS3;
-            int tmp_dev = PCS1 | PCS2 | PCS3;
+            int allChipSelects = PCS0 | PCS1 | PCS2 | PCS3;
+            int deviceSelected = PCS1 | PCS2 | PCS3;
 
             // Accepts 1 to 16 bytes, and the input buffer must be the same length. The return
             // codes here are not checked by the caller.
@@ -314,8 +314,8 @@ namespace FaceCooperation {
 
             // Before clocking starts, the chip selects go from all high (idle) to the device's
             // chip select asserted.
-            OutWK[0] = (byte)(tmp_dev | tmp_pcl | PCLK); //CS on(MCU19)
-            OutWK[1] = (byte)(tmp_dev | PCLK); //CS on(MCU19)
+            OutWK[0] = (byte)(deviceSelected | allChipSelects | PCLK); //CS on(MCU19)
+            OutWK[1] = (byte)(deviceSelected | PCLK); //CS on(MCU19)
 
 
             //set header
@@ -327,9 +327,9 @@ namespace FaceCooperation {
                     //data set
                     byte wktxt;
                     if ((OutData[i] & Convert.ToByte(Math.Pow(2, b))) != 0) {
-                        wktxt = (byte)(tmp_dev | P_DO);//do = 1
+                        wktxt = (byte)(deviceSelected | P_DO);//do = 1
                     } else {
-                        wktxt = Convert.ToByte(tmp_dev);//do = 0
+                        wktxt = Convert.ToByte(deviceSelected);//do = 0
                     }
                     OutWK[2 + i * 16 + (7 - b) * 2] = wktxt; //PCL down
                     OutWK[3 + i * 16 + (7 - b) * 2] = (byte)(wktxt | PCLK); //PCL up
@@ -339,7 +339,7 @@ namespace FaceCooperation {
             }
 
             // The final byte raises all chip selects again, which ends the transaction.
-            OutWK[OutData.Length * 16 + 2] = (byte)(tmp_dev | tmp_pcl | PCLK); //CS off
+            OutWK[OutData.Length * 16 + 2] = (byte)(deviceSelected | allChipSelects | PCLK); //CS off
 
             FT_Write(lngHandle, ref OutWK[0], OutWK.Length, ref intwk);
             // In sync bit-bang mode, each written byte returns one sampled byte, so InWK lines up
