@@ -1749,7 +1749,7 @@ namespace FaceCooperation
                 if (ret == ErrorCode.NoError)
                 {
                     Log.info(LogMessage.Default.OM097.Replace("{1}", Log.hexStr<OnshiError>(retCode)).Replace("{2}", outJson), "PC");
-                    cardVerificationFlag = retCode == OnshiError.E_SUCCESS ? true : false;
+                    cardVerificationFlag = retCode == OnshiError.E_SUCCESS;
                 }
                 else
                 {

@@ -1785,7 +1785,7 @@ namespace FaceCooperation
                 return false;
             }
 
-            state_.isExpiring = (errFlag == AdditionalFlag.SuccessBut3MonthExpire) ? true : false;
+            state_.isExpiring = (errFlag == AdditionalFlag.SuccessBut3MonthExpire);
             state_.setInsuranceId(insurId);
 
             state_.DelayedErr = errFlag == AdditionalFlag.DelayedFailure;

@@ -270,7 +270,7 @@ namespace FaceCooperation
             byte[] dReceiver;
 
             //给MCP23S17专用的输出例程
-            if (OutData.Length < outDataMinLen | OutData.Length > outDataMaxLen)
+            if (OutData.Length < outDataMinLen || OutData.Length > outDataMaxLen)
             {
                 // The return codes 1 and 2 are not checked by SetLight, so a rejected length
                 // leaves the light unchanged without any log entry.

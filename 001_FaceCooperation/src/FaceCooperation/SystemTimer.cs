@@ -132,7 +132,7 @@ namespace FaceCooperation {
         /// </summary>
         public override void start() {
             // 動作中なら戻る
-            if ((true == this.running_)) {
+            if (true == this.running_) {
                 // The running flag makes start idempotent, so a second call does not restart the
                 // interval.
                 return;
@@ -148,7 +148,7 @@ namespace FaceCooperation {
         /// </summary>
         public override void stop() {
             // 停止中なら戻る
-            if ((false == this.running_)) {
+            if (false == this.running_) {
                 // A stop before start, or a second stop, does nothing.
                 return;
             }

@@ -294,7 +294,7 @@ namespace FaceCooperation {
 
             // Accepts 1 to 16 bytes, and the input buffer must be the same length. The return
             // codes here are not checked by the caller.
-            if (OutData.Length < 1 | OutData.Length > 16) {
+            if (OutData.Length < 1 || OutData.Length > 16) {
                 return 1;
             } else if (OutData.Length != inData.Length) {
                 return 2;
@@ -323,7 +323,7 @@ namespace FaceCooperation {
 
                 // Bits go out MSB first. Each bit is written once with the clock low and once with
                 // the clock high.
-                for (b = 7; b >= 0; b += -1) {
+                for (b = 7; b >= 0; b--) {
                     //data set
                     byte wktxt;
                     if ((OutData[i] & Convert.ToByte(Math.Pow(2, b))) != 0) {
@@ -347,7 +347,7 @@ namespace FaceCooperation {
             FT_Read(lngHandle, ref InWK[0], InWK.Length, ref intwk);
             for (i = 0; i <= OutData.Length - 1; i++) {
                 intwk = 0;
-                for (b = 7; b >= 0; b += -1) {
+                for (b = 7; b >= 0; b--) {
                     // Samples the input pin at the clock-high byte of each bit (offset +3),
                     // rebuilding bytes MSB first.
                     if ((InWK[i * 16 + (7 - b) * 2 + 3] & P_DI) != 0) {
