@@ -513,9 +513,10 @@ namespace FaceCooperation
                 }
 
                 state = MainState.ReceptionOpen;
-                // Startup is reset to wait for the tablet reboot. The processing machine starts
-                // later, from onStartupManagerComplete.
-                startupManager_.reset(StartupMode.TabletRebootRequested);
+                // Startup is reset to wait for the tablet reboot. A startup that came in meanwhile
+                // may have started processing, so it is stopped as in every other reset; it starts
+                // again from onStartupManagerComplete.
+                resetStateMachines(StartupMode.TabletRebootRequested);
 
                 return ErrorCode.NoError;
             }
