@@ -558,6 +558,8 @@ namespace FaceCooperation
                 Log.diag("Unexpected message :" + state + " - Sequance canceled!");
                 return;
             }
+            // Short pause before moving on to the update step.
+            await Task.Delay(200); // update seem to get timed out by this..
             if (state != StartupState.WatingForSaffeLog)
             {
                 Log.diag("Unexpected startup state:" + state);
@@ -565,9 +567,6 @@ namespace FaceCooperation
             }
             recordLog("SaffeLog", logData);
             Log.info("(Initialize) Saffe log reception");
-
-            // Short pause before moving on to the update step.
-            await Task.Delay(200); // update seem to get timed out by this..
             completeStep(StartupState.WatingForSaffeLog);
         }
 
